@@ -1,5 +1,6 @@
 using System.Linq;
 using Uuvr;
+using VrCamera = Uuvr.VrCamera;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.XR;
@@ -49,6 +50,10 @@ internal static class ControllerAim
     /// </summary>
     private static InputDevice _loggedDevice;
     private static Transform? _standIn;
+    /// <summary>
+    /// The squared horizontal length below which a direction has no heading.
+    /// </summary>
+    internal const float HorizontalEpsilonSquared = 0.0001f;
 
     /// <summary>
     /// Called in place of Component.transform inside the patched methods, so it receives every

@@ -456,7 +456,7 @@ namespace SBGVR.Controls
             }
             switch (CameraModuleController.CurrentModuleType)
             {
-                case CameraModuleType.ThirdPerson:
+                case CameraModuleType.Orbit:
                     // Yaw locked to the subject's forward is driven by the game, so it is not
                     // steered.
                     if (!CameraModuleController.TryGetOrbitModule(out orbit) || orbit == null
@@ -466,7 +466,7 @@ namespace SBGVR.Controls
                     }
                     // the railgun in third person is only steered when it aims in third person
                     PlayerInfo railgunInfo = GameManager.LocalPlayerInfo;
-                    if (railgunInfo != null && railgunInfo.NetworkedEquippedItem == ItemType.RAILGUN
+                    if (railgunInfo != null && railgunInfo.NetworkedEquippedItem == ItemType.Railgun
                         && !RailgunThirdPersonPatches.AimsInThirdPerson)
                     {
                         return CameraView.None;
@@ -574,7 +574,7 @@ namespace SBGVR.Controls
             switch (view)
             {
                 case CameraView.ThirdPerson:
-                    return CameraModuleController.CurrentModuleType == CameraModuleType.ThirdPerson;
+                    return CameraModuleController.CurrentModuleType == CameraModuleType.Orbit;
                 case CameraView.FirstPerson:
                     return CameraModuleController.CurrentModuleType == CameraModuleType.FirstPerson && CameraModuleController.TryGetFirstPersonModule(out FirstPersonCameraModule m)
                         // only while the first-person view is shown
@@ -631,7 +631,7 @@ namespace SBGVR.Controls
         private void ResolveKeptView()
         {
             if (_keptView == CameraView.RailgunScope && !CameraModuleController.IsTransitioning
-                && CameraModuleController.CurrentModuleType == CameraModuleType.ThirdPerson)
+                && CameraModuleController.CurrentModuleType == CameraModuleType.Orbit)
             {
                 _keptView = CameraView.ThirdPerson;
             }

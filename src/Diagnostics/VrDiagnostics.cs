@@ -183,7 +183,7 @@ internal sealed class VrDiagnostics : MonoBehaviour
     private static void LogUuvrConfig()
     {
         // A plugin entry with no instance counts as not loaded, the same as a missing one.
-        if (!Chainloader.PluginInfos.TryGetValue("example.uuvr-modern", out PluginInfo uuvr) || uuvr.Instance == null)
+        if (!Chainloader.PluginInfos.TryGetValue(Plugin.UuvrGuid, out PluginInfo uuvr) || uuvr.Instance == null)
         {
             Plugin.Log.LogWarning($"{Prefix}UUVR is not loaded, so VR can't start.");
             return;

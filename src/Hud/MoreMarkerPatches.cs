@@ -16,7 +16,7 @@ namespace SBGVR.Hud
             // The marker is enabled only while the game shows it, and the player is looked up only
             // then.
             var enabled = WorldMarker.Enabled && ___isVisible;
-            WorldMarker.Place(___container, ___worldPosition, enabled, enabled ? PlayerOf(___target) : null, depthOnly: false, poke: true);
+            WorldMarker.Place(___container, ___worldPosition, enabled, enabled ? PlayerOf(___target) : null, reticle: false, alwaysOnTop: true);
         }
 
         [HarmonyPatch(typeof(AirhornTargetIndicator), nameof(AirhornTargetIndicator.OnBUpdate))]
@@ -26,7 +26,7 @@ namespace SBGVR.Hud
             var enabled = WorldMarker.Enabled && ___target != null;
             // With no target, the marker is disabled and zero is passed as its position.
             var position = ___target != null ? ___target.position + ___targetWorldOffset : Vector3.zero;
-            WorldMarker.Place(___rectTransform, position, enabled, enabled ? PlayerOf(___target) : null, depthOnly: false, poke: false);
+            WorldMarker.Place(___rectTransform, position, enabled, enabled ? PlayerOf(___target) : null, reticle: false, alwaysOnTop: false);
         }
 
         [HarmonyPatch(typeof(JumboBurgerGiantFormTimerUi), nameof(JumboBurgerGiantFormTimerUi.OnPostPostLateBUpdate))]
@@ -34,7 +34,7 @@ namespace SBGVR.Hud
         private static void GiantFormTimer(RectTransform ___rectTransform, Vector3 ___worldPosition, Transform ___parent, PlayerInfo ___parentPlayer)
         {
             // Here the player comes from the game's own field rather than from a lookup.
-            WorldMarker.Place(___rectTransform, ___worldPosition, WorldMarker.Enabled && ___parent != null, ___parentPlayer, depthOnly: false, poke: false);
+            WorldMarker.Place(___rectTransform, ___worldPosition, WorldMarker.Enabled && ___parent != null, ___parentPlayer, reticle: false, alwaysOnTop: false);
         }
 
         [HarmonyPatch(typeof(TextPopupUi), nameof(TextPopupUi.OnPostPostLateBUpdate))]
@@ -42,7 +42,7 @@ namespace SBGVR.Hud
         private static void TextPopup(RectTransform ___rectTransform, Vector3 ___worldPosition, Transform ___parent)
         {
             var enabled = WorldMarker.Enabled && ___parent != null;
-            WorldMarker.Place(___rectTransform, ___worldPosition, enabled, enabled ? PlayerOf(___parent) : null, depthOnly: false, poke: false);
+            WorldMarker.Place(___rectTransform, ___worldPosition, enabled, enabled ? PlayerOf(___parent) : null, reticle: false, alwaysOnTop: false);
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 using HarmonyLib;
-using GameSettings;
+using static GameSettings;
 
 namespace SBGVR.View
 {

@@ -40,8 +40,8 @@ internal static class FirstPersonPatches
 		axis.y = 0;
 		// Smooth turning, keyboard or mouse input, and shot aiming all fall through to the game's
 		// rotation.
-		if (Settings.FirstPersonTurn.Value != FirstPersonTurnStyle.Snap
-			|| !PlayerInput.UsingGamepad
+		if (Settings.FirstPersonTurn.Value != TurnMode.Snap
+			|| !InputManager.UsingGamepad
 			|| FirstPersonView.IsAimingShot()) return true;
 		// The snap reads the Look action directly. The x value feeds the one-snap-per-push rule.
 		var look = PlayerInput.Controls.Camera.Look.ReadValue<Vector2>();

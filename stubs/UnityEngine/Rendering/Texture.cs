@@ -1,0 +1,162 @@
+// Stand-in for Unity's textures and sprites: sizes and sampling settings, no pixels. LoadImage reads a PNG's size
+// from its header and refuses anything that isn't a PNG.
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
+
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public virtual int mipmapCount => 1;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        private readonly bool m_MipChain;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            this.width = width;
+            this.height = height;
+            format = textureFormat;
+            m_MipChain = mipChain;
+        }
+
+        public TextureFormat format { get; internal set; }
+        public bool isReadable { get; internal set; } = true;
+
+        /// <summary>One level per halving of the larger side, down to 1, when made with a mip chain.</summary>
+        public override int mipmapCount => m_MipChain ? 1 + (int)System.Math.Floor(System.Math.Log2(System.Math.Max(1, System.Math.Max(width, height)))) : 1;
+    }
+
+    public static class ImageConversion
+    {
+        private static readonly byte[] PngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+
+        /// <summary>
+        /// Resizes the texture to the PNG's width and height, read from its IHDR chunk. Returns false, leaving the
+        /// texture as it was, for data that isn't a PNG.
+        /// </summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            // Signature, then the IHDR chunk: length 13, type, width and height big-endian.
+            if (data == null || data.Length < 33) return false;
+            for (int i = 0; i < PngSignature.Length; i++)
+                if (data[i] != PngSignature[i]) return false;
+            if (BigEndian(data, 8) != 13 || data[12] != 'I' || data[13] != 'H' || data[14] != 'D' || data[15] != 'R') return false;
+            int width = BigEndian(data, 16), height = BigEndian(data, 20);
+            if (width <= 0 || height <= 0) return false;
+            tex.width = width;
+            tex.height = height;
+            tex.format = TextureFormat.RGBA32;
+            tex.isReadable = !markNonReadable;
+            return true;
+        }
+
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        private static int BigEndian(byte[] data, int at) => data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        private bool m_Created;
+
+        public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height) { depthBufferBits = depth }) { }
+
+        public RenderTexture(RenderTextureDescriptor desc) => descriptor = desc;
+
+        public RenderTextureDescriptor descriptor
+        {
+            get => new RenderTextureDescriptor(width, height) { depthBufferBits = depth, msaaSamples = antiAliasing, volumeDepth = volumeDepth };
+            set
+            {
+                width = value.width;
+                height = value.height;
+                depth = value.depthBufferBits;
+                antiAliasing = value.msaaSamples;
+                volumeDepth = value.volumeDepth;
+            }
+        }
+
+        public int depth { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public int volumeDepth { get; set; } = 1;
+
+        public bool Create() => m_Created = width > 0 && height > 0;
+        public bool IsCreated() => m_Created;
+        public void Release() => m_Created = false;
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public RenderTextureDescriptor(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            msaaSamples = 1;
+            volumeDepth = 1;
+            depthBufferBits = 0;
+        }
+
+        public int width { get; set; }
+        public int height { get; set; }
+        public int msaaSamples { get; set; }
+        public int volumeDepth { get; set; }
+        public int depthBufferBits { get; set; }
+    }
+
+    public sealed class Sprite : Object
+    {
+        private Sprite() { }
+
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        /// <summary>The pivot in pixels from the rectangle's bottom-left corner.</summary>
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Vector4 border { get; private set; }
+
+        /// <summary>The sprite's extent in units around its pivot.</summary>
+        public Bounds bounds => new Bounds(
+            new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f),
+            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+
+        /// <summary>A sprite on the texture's rectangle; <paramref name="pivot"/> is normalized to the rectangle.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0,
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
+        {
+            if (texture == null || rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
+            {
+                Debug.LogError("Could not create sprite: the rectangle is outside the texture.");
+                return null;
+            }
+
+            return new Sprite
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit,
+                border = border,
+            };
+        }
+    }
+}
