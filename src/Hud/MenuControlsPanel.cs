@@ -143,6 +143,7 @@ namespace SBGVR.Hud
                     _panel.SetActive(false);
                 }
 
+                _loggedWhere = null;
                 return;
             }
 

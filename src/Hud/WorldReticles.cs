@@ -217,7 +217,7 @@ internal sealed class WorldReticles : MonoBehaviour
         // Every reticle is placed, including inactive ones, which are placed as not shown.
         foreach (var reticle in _reticles)
         {
-            WorldMarker.Place(reticle, target, showing && reticle.gameObject.activeSelf);
+            WorldMarker.Place(reticle, target, showing && reticle.gameObject.activeSelf, reticle: true);
         }
 
         // If no reticle drawing the aim line is active, AimPoint stays the eased target.

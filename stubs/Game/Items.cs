@@ -216,6 +216,6 @@ public class PlayerInventory : NetworkBehaviour
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool ShouldBeInFirstPersonAim() =>
-            isLocalPlayer && IsAimingItem && Info != null && Info.NetworkedEquippedItem == ItemType.Railgun;
+            IsAimingItem && Info != null && Info.NetworkedEquippedItem == ItemType.Railgun;
     }
 }

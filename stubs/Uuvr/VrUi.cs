@@ -5,9 +5,10 @@ using Uuvr.VrUi.PatchModes;
 namespace Uuvr.VrUi
 {
     /// <summary>
-    /// The floating screen: a quad showing the texture the UI is drawn into, placed each frame in the VR camera's
-    /// tracking space at <see cref="ModConfiguration.VrUiPosition"/>, 1.8 m x <see cref="ModConfiguration.VrUiScale"/>
-    /// wide, shaped like the window, on the VR UI layer, at the UI render queue.
+    /// The floating screen: a quad showing the texture the UI is drawn into, in a container that follows the VR
+    /// camera's tracking space each frame. When built, the quad is placed at <see cref="ModConfiguration.VrUiPosition"/>,
+    /// 1.8 m x <see cref="ModConfiguration.VrUiScale"/> wide, shaped like the window, on the VR UI layer, at the UI
+    /// render queue.
     /// </summary>
     [DefaultExecutionOrder(10001)]
     public class VrUiManager : MonoBehaviour
@@ -56,12 +57,12 @@ namespace Uuvr.VrUi
                 gameObject.AddComponent<CanvasRedirectPatchMode>().SetUp(Texture);
             }
 
-            Place();
+            Place(true);
         }
 
-        private void LateUpdate() => Place();
+        private void LateUpdate() => Place(false);
 
-        private void Place()
+        private void Place(bool screen)
         {
             ModConfiguration config = ModConfiguration.Instance;
             VrCamera.VrCamera vr = VrCamera.VrCamera.HighestDepthVrCamera;
@@ -71,6 +72,7 @@ namespace Uuvr.VrUi
                 Container.SetPositionAndRotation(position, rotation);
             }
 
+            if (!screen) return;
             float width = 1.8f * config.VrUiScale.Value;
             Quad.gameObject.layer = LayerHelper.GetVrUiLayer();
             Quad.localPosition = config.VrUiPosition.Value;

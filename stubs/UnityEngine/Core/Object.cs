@@ -308,6 +308,12 @@ namespace UnityEngine
         }
     }
 
+    public static class Resources
+    {
+        // Every live object of the type, hidden and inactive ones too.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live<T>().ToArray();
+    }
+
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));

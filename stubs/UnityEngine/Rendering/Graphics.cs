@@ -13,7 +13,6 @@ namespace UnityEngine
             this = default;
             material = mat;
             layer = 0;
-            renderingLayerMask = 1;
             shadowCastingMode = ShadowCastingMode.On;
             receiveShadows = true;
             lightProbeUsage = LightProbeUsage.BlendProbes;
@@ -23,8 +22,6 @@ namespace UnityEngine
 
         public Material material { get; set; }
         public int layer { get; set; }
-        public uint renderingLayerMask { get; set; }
-        public Camera camera { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; }
@@ -69,7 +66,6 @@ namespace UnityEngine
             s_Draws.Add(new MeshDraw(rparams, mesh, submeshIndex, objectToWorld, frame));
         }
 
-        public static void ExecuteCommandBuffer(CommandBuffer buffer) => buffer.Execute();
     }
 
     public static class QualitySettings
@@ -105,12 +101,6 @@ namespace UnityEngine.Rendering
     {
         public static RenderPipelineAsset defaultRenderPipeline { get; set; }
 
-        public static RenderPipelineAsset renderPipelineAsset
-        {
-            get => defaultRenderPipeline;
-            set => defaultRenderPipeline = value;
-        }
-
         /// <summary>The pipeline in use: the quality level's if it has one, else the default; null for the built-in renderer.</summary>
         public static RenderPipelineAsset currentRenderPipeline =>
             QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
@@ -122,7 +112,7 @@ namespace UnityEngine.Rendering
         public void ExecuteCommandBuffer(CommandBuffer commandBuffer) => commandBuffer.Execute();
     }
 
-    public class CommandBuffer : System.IDisposable
+    public class CommandBuffer
     {
         /// <summary>One recorded call: the method's name, the property id (0 for keywords) and the value.</summary>
         public readonly struct Command
@@ -147,16 +137,12 @@ namespace UnityEngine.Rendering
         public IReadOnlyList<Command> commands => m_Commands;
 
         public void SetGlobalVector(int nameID, Vector4 value) => m_Commands.Add(new Command(nameof(SetGlobalVector), nameID, value));
-        public void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(Shader.PropertyToID(name), value);
         public void SetGlobalFloat(int nameID, float value) => m_Commands.Add(new Command(nameof(SetGlobalFloat), nameID, value));
-        public void SetGlobalFloat(string name, float value) => SetGlobalFloat(Shader.PropertyToID(name), value);
         public void SetGlobalMatrix(int nameID, Matrix4x4 value) => m_Commands.Add(new Command(nameof(SetGlobalMatrix), nameID, value));
         public void EnableShaderKeyword(string keyword) => m_Commands.Add(new Command(nameof(EnableShaderKeyword), 0, keyword));
         public void DisableShaderKeyword(string keyword) => m_Commands.Add(new Command(nameof(DisableShaderKeyword), 0, keyword));
 
         public void Clear() => m_Commands.Clear();
-        public void Release() => Clear();
-        public void Dispose() => Clear();
 
         /// <summary>Applies the recorded calls to the shader globals, in order.</summary>
         internal void Execute()

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Material and Shader: a material is a bag of properties and keywords on a named shader;
+// Stand-in for Unity's Material and Shader: a material is a bag of properties on a named shader;
 // Shader holds the property ids, the global keywords and the global values that command buffers set.
 using System.Collections.Generic;
 

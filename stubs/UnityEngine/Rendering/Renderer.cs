@@ -23,7 +23,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_Materials = new Material[0];
-        private Material m_Instance;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
@@ -37,7 +36,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         /// <summary>The world-space box around what it draws.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -56,20 +54,6 @@ namespace UnityEngine
         {
             get => (Material[])m_Materials.Clone();
             set => m_Materials = value != null ? (Material[])value.Clone() : new Material[0];
-        }
-
-        /// <summary>The renderer's own copy of its first material, made on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared == null || shared == m_Instance) return shared;
-                m_Instance = new Material(shared) { name = shared.name + " (Instance)" };
-                sharedMaterial = m_Instance;
-                return m_Instance;
-            }
-            set => sharedMaterial = value;
         }
 
         public void GetSharedMaterials(List<Material> m)
@@ -139,15 +123,12 @@ namespace UnityEngine
         private Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public LineAlignment alignment { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
 
         public int positionCount
         {
@@ -157,32 +138,6 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            m_Positions = (Vector3[])positions.Clone();
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int count = System.Math.Min(positions.Length, m_Positions.Length);
-            System.Array.Copy(m_Positions, positions, count);
-            return count;
-        }
-
-        /// <summary>The box around the points, widened by the widest end.</summary>
-        public override Bounds bounds
-        {
-            get
-            {
-                if (m_Positions.Length == 0) return base.bounds;
-                Matrix4x4 toWorld = useWorldSpace ? Matrix4x4.identity : localToWorldMatrix;
-                var box = new Bounds(toWorld.MultiplyPoint3x4(m_Positions[0]), Vector3.zero);
-                foreach (Vector3 position in m_Positions) box.Encapsulate(toWorld.MultiplyPoint3x4(position));
-                box.Expand(System.Math.Max(startWidth, endWidth) * widthMultiplier);
-                return box;
-            }
-        }
     }
 
     public sealed class MeshFilter : Component
@@ -205,7 +160,6 @@ namespace UnityEngine
             }
         }
 
-        public int vertexCount => m_Vertices.Length;
         public int[] triangles { get; set; } = new int[0];
         public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
@@ -230,7 +184,5 @@ namespace UnityEngine
             if (!m_BlendShapes.Contains(shapeName)) m_BlendShapes.Add(shapeName);
         }
 
-        public string GetBlendShapeName(int shapeIndex) => m_BlendShapes[shapeIndex];
-        public int GetBlendShapeIndex(string blendShapeName) => m_BlendShapes.IndexOf(blendShapeName);
     }
 }

@@ -17,13 +17,10 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public virtual int mipmapCount => 1;
     }
 
     public sealed class Texture2D : Texture
     {
-        private readonly bool m_MipChain;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -33,14 +30,10 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             format = textureFormat;
-            m_MipChain = mipChain;
         }
 
         public TextureFormat format { get; internal set; }
         public bool isReadable { get; internal set; } = true;
-
-        /// <summary>One level per halving of the larger side, down to 1, when made with a mip chain.</summary>
-        public override int mipmapCount => m_MipChain ? 1 + (int)System.Math.Floor(System.Math.Log2(System.Math.Max(1, System.Math.Max(width, height)))) : 1;
     }
 
     public static class ImageConversion
@@ -74,32 +67,14 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        private bool m_Created;
-
-        public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height) { depthBufferBits = depth }) { }
-
-        public RenderTexture(RenderTextureDescriptor desc) => descriptor = desc;
-
-        public RenderTextureDescriptor descriptor
+        public RenderTexture(int width, int height, int depth)
         {
-            get => new RenderTextureDescriptor(width, height) { depthBufferBits = depth, msaaSamples = antiAliasing, volumeDepth = volumeDepth };
-            set
-            {
-                width = value.width;
-                height = value.height;
-                depth = value.depthBufferBits;
-                antiAliasing = value.msaaSamples;
-                volumeDepth = value.volumeDepth;
-            }
+            this.width = width;
+            this.height = height;
+            this.depth = depth;
         }
 
         public int depth { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public int volumeDepth { get; set; } = 1;
-
-        public bool Create() => m_Created = width > 0 && height > 0;
-        public bool IsCreated() => m_Created;
-        public void Release() => m_Created = false;
     }
 
     public struct RenderTextureDescriptor
@@ -108,16 +83,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            msaaSamples = 1;
-            volumeDepth = 1;
-            depthBufferBits = 0;
         }
 
         public int width { get; set; }
         public int height { get; set; }
-        public int msaaSamples { get; set; }
-        public int volumeDepth { get; set; }
-        public int depthBufferBits { get; set; }
     }
 
     public sealed class Sprite : Object
@@ -126,16 +95,9 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         /// <summary>The pivot in pixels from the rectangle's bottom-left corner.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
-
-        /// <summary>The sprite's extent in units around its pivot.</summary>
-        public Bounds bounds => new Bounds(
-            new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
@@ -155,7 +117,6 @@ namespace UnityEngine
                 rect = rect,
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 pixelsPerUnit = pixelsPerUnit,
-                border = border,
             };
         }
     }

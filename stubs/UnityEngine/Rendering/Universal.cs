@@ -48,15 +48,10 @@ namespace UnityEngine.Rendering.Universal
             return asset;
         }
 
-        /// <summary>The renderer of the given index, or the default one for -1 or an index out of range.</summary>
-        public ScriptableRenderer GetRenderer(int index)
-        {
-            if (index < 0 || index >= m_RendererDataList.Length || m_RendererDataList[index] == null) index = m_DefaultRendererIndex;
-            ScriptableRendererData data = index >= 0 && index < m_RendererDataList.Length ? m_RendererDataList[index] : null;
-            return data != null ? data.renderer : null;
-        }
-
-        public ScriptableRenderer scriptableRenderer => GetRenderer(-1);
+        /// <summary>The default renderer, or null when the list has none at the default index.</summary>
+        public ScriptableRenderer scriptableRenderer =>
+            m_DefaultRendererIndex >= 0 && m_DefaultRendererIndex < m_RendererDataList.Length && m_RendererDataList[m_DefaultRendererIndex] != null
+                ? m_RendererDataList[m_DefaultRendererIndex].renderer : null;
     }
 
     public abstract class ScriptableRendererData : ScriptableObject
@@ -75,7 +70,7 @@ namespace UnityEngine.Rendering.Universal
         protected override ScriptableRenderer Create() => new UniversalRenderer(this);
     }
 
-    public abstract class ScriptableRendererFeature : ScriptableObject, System.IDisposable
+    public abstract class ScriptableRendererFeature : ScriptableObject
     {
         private bool m_Active = true;
 
@@ -86,23 +81,13 @@ namespace UnityEngine.Rendering.Universal
         public abstract void Create();
 
         public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
-
-        public virtual void SetupRenderPasses(ScriptableRenderer renderer, in RenderingData renderingData) { }
-
-        public void Dispose() => Dispose(true);
-
-        protected virtual void Dispose(bool disposing) { }
     }
 
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
 
-        public virtual void OnCameraSetup(CommandBuffer cmd, ref RenderingData renderingData) { }
-
         public abstract void Execute(ScriptableRenderContext context, ref RenderingData renderingData);
-
-        public virtual void OnCameraCleanup(CommandBuffer cmd) { }
     }
 
     public abstract class ScriptableRenderer
@@ -115,8 +100,6 @@ namespace UnityEngine.Rendering.Universal
 
         /// <summary>Host: the passes enqueued for the camera and XR pass rendered last, in the order they ran.</summary>
         public IReadOnlyList<ScriptableRenderPass> activeRenderPassQueue => m_Queue;
-
-        protected List<ScriptableRendererFeature> rendererFeatures => m_Data.rendererFeatures;
 
         public void EnqueuePass(ScriptableRenderPass pass) => m_Queue.Add(pass);
 
@@ -131,25 +114,12 @@ namespace UnityEngine.Rendering.Universal
                 if (feature.isActive) feature.AddRenderPasses(this, ref renderingData);
             }
 
-            foreach (ScriptableRendererFeature feature in m_Data.rendererFeatures.ToArray())
-                if (feature != null && feature.isActive) feature.SetupRenderPasses(this, in renderingData);
-
             // OrderBy is stable: passes of one event keep the order they were enqueued in.
             List<ScriptableRenderPass> ordered = m_Queue.OrderBy(pass => pass.renderPassEvent).ToList();
             m_Queue.Clear();
             m_Queue.AddRange(ordered);
 
-            var cmd = new CommandBuffer { name = "Camera setup" };
-            foreach (ScriptableRenderPass pass in m_Queue)
-            {
-                pass.OnCameraSetup(cmd, ref renderingData);
-                context.ExecuteCommandBuffer(cmd);
-                cmd.Clear();
-                pass.Execute(context, ref renderingData);
-            }
-
-            foreach (ScriptableRenderPass pass in m_Queue) pass.OnCameraCleanup(cmd);
-            context.ExecuteCommandBuffer(cmd);
+            foreach (ScriptableRenderPass pass in m_Queue) pass.Execute(context, ref renderingData);
         }
     }
 
@@ -169,8 +139,6 @@ namespace UnityEngine.Rendering.Universal
         internal Matrix4x4 m_ProjectionMatrix;
 
         public Camera camera;
-        public CameraRenderType renderType;
-        public float renderScale;
         /// <summary>The target's size: the eye texture in XR, the scaled viewport otherwise.</summary>
         public RenderTextureDescriptor cameraTargetDescriptor;
 
@@ -182,25 +150,10 @@ namespace UnityEngine.Rendering.Universal
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        private int m_RendererIndex = -1;
-
         public CameraRenderType renderType { get; set; } = CameraRenderType.Base;
         public List<Camera> cameraStack { get; } = new List<Camera>();
         public bool allowXRRendering { get; set; } = true;
         public bool renderPostProcessing { get; set; }
-
-        /// <summary>Which of the asset's renderers draws the camera; -1 is the default one.</summary>
-        public void SetRenderer(int index) => m_RendererIndex = index;
-        internal int rendererIndex => m_RendererIndex;
-    }
-
-    public static class CameraExtensions
-    {
-        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
-        {
-            var data = camera.GetComponent<UniversalAdditionalCameraData>();
-            return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
-        }
     }
 
     public static class UniversalRenderPipeline
@@ -237,7 +190,7 @@ namespace UnityEngine.Rendering.Universal
                 || (additional != null && additional.renderType == CameraRenderType.Overlay))
                 return rendered;
 
-            ScriptableRenderer renderer = pipeline.GetRenderer(additional != null ? additional.rendererIndex : -1);
+            ScriptableRenderer renderer = pipeline.scriptableRenderer;
             if (renderer == null) return rendered;
 
             bool allowXR = additional == null || additional.allowXRRendering;
@@ -270,8 +223,6 @@ namespace UnityEngine.Rendering.Universal
             return new CameraData
             {
                 camera = camera,
-                renderType = CameraRenderType.Base,
-                renderScale = renderScale,
                 cameraTargetDescriptor = target,
                 xr = xr,
                 m_ProjectionMatrix = camera.projectionMatrix,
@@ -287,17 +238,14 @@ namespace UnityEngine.Rendering.Universal
         {
             public RenderQueueType RenderQueueType = RenderQueueType.Opaque;
             public LayerMask LayerMask = 0;
-            public string[] PassNames = new string[0];
         }
 
         [System.Serializable]
         public class RenderObjectsSettings
         {
-            public string passTag = "RenderObjectsFeature";
             public RenderPassEvent Event = RenderPassEvent.AfterRenderingOpaques;
             public FilterSettings filterSettings = new FilterSettings();
             public Material overrideMaterial;
-            public int overrideMaterialPassIndex;
             public bool overrideDepthState;
             public CompareFunction depthCompareFunction = CompareFunction.LessEqual;
             public bool enableWrite = true;

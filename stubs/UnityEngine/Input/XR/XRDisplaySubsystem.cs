@@ -73,6 +73,8 @@ namespace UnityEngine.XR
         public float refreshRate { get; set; } = 90f;
         public float fieldOfView { get; set; } = 96f;
         public float ipd { get; set; } = 0.064f;
+        /// <summary>Host: how far each eye's view centre moves to the nose, in half-widths, so its outer half is wider.</summary>
+        public float eyeOffCentre { get; set; }
 
         /// <summary>Multi-pass (one render pass per eye) when true; otherwise one pass renders both eyes.</summary>
         public bool singlePassRenderingDisabled { get; set; }
@@ -129,10 +131,12 @@ namespace UnityEngine.XR
                 // The left eye (0) sits at -ipd/2 along the camera's right, so the world moves +ipd/2 in its view.
                 float shift = (eye == 0 ? 0.5f : -0.5f) * m_Display.ipd;
                 float aspect = (float)m_Display.eyeTextureWidth / m_Display.eyeTextureHeight;
+                Matrix4x4 projection = Matrix4x4.Perspective(m_Display.fieldOfView, aspect, camera.nearClipPlane, camera.farClipPlane);
+                projection.m02 = (eye == 0 ? -1f : 1f) * m_Display.eyeOffCentre;
                 renderParameter = new XRRenderParameter
                 {
                     view = Matrix4x4.Translate(new Vector3(shift, 0f, 0f)) * camera.worldToCameraMatrix,
-                    projection = Matrix4x4.Perspective(m_Display.fieldOfView, aspect, camera.nearClipPlane, camera.farClipPlane),
+                    projection = projection,
                     viewport = new Rect(0f, 0f, 1f, 1f),
                     textureArraySlice = m_Display.singlePassRenderingDisabled ? -1 : eye,
                 };
