@@ -339,11 +339,7 @@ public class FirstPersonCameraModule : CameraModule
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateModule()
     {
-        Vector2 look = PlayerInput.Controls.Camera.Look.ReadValue<Vector2>();
-        if (look != Vector2.zero)
-            Rotate(look);
-        else
-            InformNoRotation();
+        Rotate(PlayerInput.Controls.Camera.Look.ReadValue<Vector2>());
 
         if (viewer == null)
         {
@@ -356,10 +352,16 @@ public class FirstPersonCameraModule : CameraModule
         Rotation = Quaternion.Euler(Pitch, Yaw, Roll);
     }
 
-    /// <summary>Turns by the Look input: a stick turns at a speed, the mouse by its movement; up looks up.</summary>
+    /// <summary>Turns by the Look input: a stick turns at a speed, the mouse by its movement; up looks up. Called each
+    /// update, at rest too.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Rotate(Vector2 axis)
     {
+        if (axis == Vector2.zero)
+        {
+            InformNoRotation();
+            return;
+        }
         float degrees;
         if (InputManager.UsingGamepad)
         {
