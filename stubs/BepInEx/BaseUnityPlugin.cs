@@ -12,7 +12,6 @@ namespace BepInEx
     /// <summary>A plugin: a MonoBehaviour that the chainloader adds to its manager object.</summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
@@ -20,12 +19,9 @@ namespace BepInEx
         {
             BepInPlugin metadata = BepInPlugin.From(GetType())
                 ?? throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no [BepInPlugin] attribute.");
-            // The chainloader registers the info before it creates the component; a plugin created
-            // some other way gets an info of its own.
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) || info.Instance != null)
-                info = new PluginInfo(metadata, GetType());
-            info.Instance = this;
-            Info = info;
+            // The chainloader registers the info before it creates the component.
+            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) && info.Instance == null)
+                info.Instance = this;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
@@ -56,7 +52,6 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
 
         public string DependencyGUID { get; }
@@ -74,19 +69,13 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; }
         public IEnumerable<BepInDependency> Dependencies { get; }
-        public string TypeName { get; }
-        public string Location { get; }
         public BaseUnityPlugin Instance { get; internal set; }
 
         internal PluginInfo(BepInPlugin metadata, Type type)
         {
             Metadata = metadata;
-            TypeName = type.FullName;
-            Location = type.Assembly.Location;
             Dependencies = (BepInDependency[])Attribute.GetCustomAttributes(type, typeof(BepInDependency), false);
         }
-
-        public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
 
     /// <summary>Where BepInEx keeps its files: BepInEx/ under the game's root, which is the working directory
@@ -101,8 +90,7 @@ namespace BepInEx
             set => _gameRoot = value;
         }
 
-        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        internal static string LogOutputPath => Path.Combine(BepInExRootPath, "LogOutput.log");
+        public static string ConfigPath => Path.Combine(GameRootPath, "BepInEx", "config");
+        internal static string LogOutputPath => Path.Combine(GameRootPath, "BepInEx", "LogOutput.log");
     }
 }

@@ -14,7 +14,7 @@ namespace BepInEx.Bootstrap
         public static readonly Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
 
         /// <summary>The one object every plugin is a component of.</summary>
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject _manager;
 
         private static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
         private static readonly ManualLogSource UnityLog = Logger.CreateLogSource("Unity Log");
@@ -38,7 +38,7 @@ namespace BepInEx.Bootstrap
         /// The host's call: loads the plugin classes of the given assemblies as BepInEx does. Each class with
         /// [BepInPlugin] is taken in dependency order (then by GUID); one whose GUID is already loaded, or whose
         /// hard dependency isn't loaded, is refused with a line in the log; the others are added as components
-        /// of <see cref="ManagerObject"/> (so their Awake runs now). Returns the plugins loaded by this call.
+        /// of the manager object (so their Awake runs now). Returns the plugins loaded by this call.
         /// </summary>
         public static List<PluginInfo> LoadPlugins(params Assembly[] assemblies)
         {
@@ -91,16 +91,16 @@ namespace BepInEx.Bootstrap
                 }
 
                 Log.LogInfo($"Loading {name}");
-                if (ManagerObject == null)
+                if (_manager == null)
                 {
-                    ManagerObject = new GameObject("BepInEx_Manager");
-                    UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+                    _manager = new GameObject("BepInEx_Manager");
+                    UnityEngine.Object.DontDestroyOnLoad(_manager);
                 }
 
                 PluginInfos[guid] = info;
                 try
                 {
-                    ManagerObject.AddComponent(type);
+                    _manager.AddComponent(type);
                     if (info.Instance == null) throw new InvalidOperationException("the plugin component was not created");
                     loaded.Add(info);
                 }
@@ -113,15 +113,6 @@ namespace BepInEx.Bootstrap
 
             Log.LogMessage("Chainloader startup complete");
             return loaded;
-        }
-
-        /// <summary>For hosts that load again: forgets the plugins and destroys the manager object (at the end of
-        /// the frame, as Unity does).</summary>
-        public static void Reset()
-        {
-            if (ManagerObject != null) UnityEngine.Object.Destroy(ManagerObject);
-            ManagerObject = null;
-            PluginInfos.Clear();
         }
     }
 }

@@ -33,13 +33,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
@@ -52,7 +50,6 @@ namespace BepInEx.Configuration
         protected AcceptableValueBase(Type valueType) => ValueType = valueType;
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -76,37 +73,9 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.Serialize(MinValue, typeof(T)) +
             " to " + TomlTypeConverter.Serialize(MaxValue, typeof(T));
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object value) => value is T typed && AcceptableValues.Any(v => v.Equals(typed));
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlTypeConverter.Serialize(v, typeof(T))));
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
     }
 
     public abstract class ConfigEntryBase
@@ -144,13 +113,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        protected T ClampValue<T>(T value) =>
-            Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
-
-        internal abstract void RaiseSettingChanged(object sender);
-
         /// <summary>The entry's block in the file: description, type, default, allowed values, then the key.</summary>
         public void WriteDescription(StreamWriter writer)
         {
@@ -178,18 +140,22 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
-            _typedValue = ClampValue(defaultValue);
+            _typedValue = Clamp(defaultValue);
         }
+
+        private T Clamp(T value) =>
+            Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
         public T Value
         {
             get => _typedValue;
             set
             {
-                value = ClampValue(value);
+                value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_typedValue, value)) return;
                 _typedValue = value;
-                OnSettingChanged(this);
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+                ConfigFile.Save();
             }
         }
 
@@ -198,26 +164,20 @@ namespace BepInEx.Configuration
             get => Value;
             set => Value = (T)value;
         }
-
-        internal override void RaiseSettingChanged(object sender) => SettingChanged?.Invoke(sender, EventArgs.Empty);
     }
 
-    /// <summary>A plugin's .cfg file. Bound entries are read from it and, with <see cref="SaveOnConfigSet"/>,
-    /// written back on each bind and change; values of keys not bound yet are kept and written back as they are.</summary>
+    /// <summary>A plugin's .cfg file. Bound entries are read from it and written back on each bind and change;
+    /// values of keys not bound yet are kept and written back as they are.</summary>
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         internal static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
 
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
+        /// <summary>The stored values of keys not bound yet, as the file has them.</summary>
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin _owner;
-        private bool _reloading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -225,26 +185,18 @@ namespace BepInEx.Configuration
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
             _owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
+            if (File.Exists(ConfigFilePath)) Load();
             else if (saveOnInit) Save();
         }
 
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
+            Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
                 throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
+            var configDefinition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(configDefinition, out ConfigEntryBase existing))
             {
                 return existing as ConfigEntry<T> ?? throw new InvalidOperationException(
@@ -253,56 +205,30 @@ namespace BepInEx.Configuration
 
             var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
             _entries[configDefinition] = entry;
-            if (_orphans.TryGetValue(configDefinition, out string stored))
-            {
-                _orphans.Remove(configDefinition);
-                entry.SetSerializedValue(stored);
-            }
+            if (_orphans.Remove(configDefinition, out string stored)) entry.SetSerializedValue(stored);
 
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        /// <summary>Reads the file's values; they wait for their keys to be bound.</summary>
+        private void Load()
         {
-            _entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase found);
-            entry = found as ConfigEntry<T>;
-            return entry != null;
-        }
-
-        /// <summary>Reads the file again: bound entries take the stored values (raising SettingChanged where a
-        /// value changes), other keys are kept for a later bind.</summary>
-        public void Reload()
-        {
-            _reloading = true;
-            try
+            string section = "";
+            foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
-                _orphans.Clear();
-                string section = "";
-                foreach (string raw in File.ReadAllLines(ConfigFilePath))
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    string line = raw.Trim();
-                    if (line.Length == 0 || line.StartsWith("#")) continue;
-                    if (line.StartsWith("[") && line.EndsWith("]"))
-                    {
-                        section = line.Substring(1, line.Length - 2);
-                        continue;
-                    }
-
-                    int equals = line.IndexOf('=');
-                    if (equals < 0) continue;
-                    var definition = new ConfigDefinition(section, line.Substring(0, equals).Trim());
-                    string value = line.Substring(equals + 1).Trim();
-                    if (_entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
-                    else _orphans[definition] = value;
+                    section = line.Substring(1, line.Length - 2);
+                    continue;
                 }
-            }
-            finally
-            {
-                _reloading = false;
-            }
 
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
+                int equals = line.IndexOf('=');
+                if (equals < 0) continue;
+                _orphans[new ConfigDefinition(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
+            }
         }
 
         public void Save()
@@ -329,14 +255,6 @@ namespace BepInEx.Configuration
                     writer.WriteLine();
                 }
             }
-        }
-
-        /// <summary>The entry's own event first, then the file's.</summary>
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
-        {
-            changedEntry.RaiseSettingChanged(sender);
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
-            if (SaveOnConfigSet && !_reloading) Save();
         }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.GetEnumerator();

@@ -33,7 +33,6 @@ public class CameraModuleController : MonoBehaviour
 
     private static CameraModuleController instance;
 
-    /// <summary>The controller on the gameplay camera, if there is one.</summary>
     internal static CameraModuleController Instance => instance;
 
     private readonly OrbitCameraModule orbitModule = new OrbitCameraModule();
@@ -188,10 +187,7 @@ public class CameraModuleController : MonoBehaviour
 /// <summary>The game's entry for moving the gameplay camera to another module.</summary>
 public static class GameplayCameraManager
 {
-    public const float DefaultTransitionDuration = 0.5f;
-
-    public static void TransitionTo(CameraModuleType cameraType, float duration = DefaultTransitionDuration,
-        AnimationCurve explicitTransitionCurve = null)
+    public static void TransitionTo(CameraModuleType cameraType, float duration = 0.5f, AnimationCurve explicitTransitionCurve = null)
     {
         CameraModuleController controller = CameraModuleController.Instance;
         if (controller != null)
@@ -206,11 +202,10 @@ public static class GameplayCameraManager
 public class OrbitCameraModule : CameraModule
 {
     private const float ReferenceFieldOfView = 60f;
-
-    public float Distance = 4f;
-    public float PivotHeight = 1.5f;
-    public float MinPitch = -70f;
-    public float MaxPitch = 80f;
+    private const float Distance = 4f;
+    private const float PivotHeight = 1.5f;
+    private const float MinPitch = -70f;
+    private const float MaxPitch = 80f;
 
     /// <summary>While set (in a golf cart), the yaw follows the subject's facing.</summary>
     private bool yawLockedToSubjectForward;
@@ -258,19 +253,20 @@ public class OrbitCameraModule : CameraModule
 /// </summary>
 public class FirstPersonCameraModule : CameraModule
 {
-    /// <summary>Degrees per second at full stick, and degrees per unit of mouse movement.</summary>
-    public float GamepadLookSpeed = 180f;
-    public float MouseLookSensitivity = 0.1f;
-    /// <summary>A held stick speeds the turn up to this many times over the acceleration time.</summary>
-    public float GamepadLookAcceleration = 2f;
-    public float GamepadLookAccelerationTime = 0.5f;
-    /// <summary>How long a cancelled field-of-view override takes to ease back.</summary>
-    public float FovReturnDuration = 0.25f;
+    // Degrees per second at full stick, and degrees per unit of mouse movement.
+    private const float GamepadLookSpeed = 180f;
+    private const float MouseLookSensitivity = 0.1f;
+    // A held stick speeds the turn up to this many times over the acceleration time.
+    private const float GamepadLookAcceleration = 2f;
+    private const float GamepadLookAccelerationTime = 0.5f;
+    // How long a cancelled field-of-view override takes to ease back.
+    private const float FovReturnDuration = 0.25f;
 
     private float maxPitch = 85f;
     private Transform viewer;
     private Vector3 localPosition = new Vector3(0f, 1.5f, 0f);
     private float lookHeldTime;
+    private float roll;
 
     private bool fovOverridden;
     private float fovFrom;
@@ -280,7 +276,6 @@ public class FirstPersonCameraModule : CameraModule
 
     public float Yaw { get; private set; }
     public float Pitch { get; private set; }
-    public float Roll { get; private set; }
 
     /// <summary>The override where there is one, otherwise the field of view set.</summary>
     public override float FieldOfView
@@ -300,7 +295,7 @@ public class FirstPersonCameraModule : CameraModule
 
     public void SetPitch(float pitch) => Pitch = Mathf.Clamp(pitch, -maxPitch, maxPitch);
 
-    public void SetRoll(float roll) => Roll = roll;
+    public void SetRoll(float roll) => this.roll = roll;
 
     public void SetViewer(Transform newViewer) => viewer = newViewer;
 
@@ -349,7 +344,7 @@ public class FirstPersonCameraModule : CameraModule
             viewer = player.transform;
         }
         Position = viewer.TransformPoint(localPosition);
-        Rotation = Quaternion.Euler(Pitch, Yaw, Roll);
+        Rotation = Quaternion.Euler(Pitch, Yaw, roll);
     }
 
     /// <summary>Turns by the Look input: a stick turns at a speed, the mouse by its movement; up looks up. Called each

@@ -9,13 +9,7 @@ public class ColorOverlay : SingletonBehaviour<ColorOverlay>
 {
     [SerializeField] private Image overlay;
     [SerializeField] private float alpha;
-    private float fadeFrom;
-    private float fadeTo;
-    private float fadeDuration;
-    private float fadeElapsed;
-    private bool fading;
 
-    public float Alpha => alpha;
     public Image Overlay => overlay;
 
     protected override void Awake()
@@ -41,27 +35,6 @@ public class ColorOverlay : SingletonBehaviour<ColorOverlay>
 
     public void SetColor(Color color) => SetColorInternal(color);
 
-    /// <summary>Fades the alpha to <paramref name="alpha"/> over <paramref name="duration"/> seconds (at once for 0).</summary>
-    public void FadeTo(float alpha, float duration)
-    {
-        fadeFrom = this.alpha;
-        fadeTo = alpha;
-        fadeDuration = duration;
-        fadeElapsed = 0f;
-        fading = duration > 0f;
-        if (!fading)
-            SetAlpha(alpha);
-    }
-
-    private void Update()
-    {
-        if (!fading)
-            return;
-        fadeElapsed += Time.unscaledDeltaTime;
-        fading = fadeElapsed < fadeDuration;
-        SetAlpha(Mathf.Lerp(fadeFrom, fadeTo, fadeElapsed / fadeDuration));
-    }
-
     /// <summary>The colour's own alpha is replaced by the overlay's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetColorInternal(Color color)
@@ -71,21 +44,13 @@ public class ColorOverlay : SingletonBehaviour<ColorOverlay>
     }
 }
 
-/// <summary>Plays the game's impact frames: a held, high-contrast frame for a moment after a big hit.</summary>
+/// <summary>Plays the game's impact frames (a held, high-contrast frame after a big hit); counts the ones played.</summary>
 public class ImpactFrameController : SingletonBehaviour<ImpactFrameController>
 {
-    private float playingUntil = float.NegativeInfinity;
-
-    public bool IsPlaying => Time.unscaledTime < playingUntil;
-
     public int PlayedCount { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayImpactFrame(float duration = 0.1f)
-    {
-        playingUntil = Time.unscaledTime + duration;
-        PlayedCount++;
-    }
+    public void PlayImpactFrame() => PlayedCount++;
 }
 
 namespace Game.Rendering
@@ -94,22 +59,22 @@ namespace Game.Rendering
     public sealed class ScreenEffectPass : UnityEngine.Rendering.Universal.ScriptableRenderPass
     {
         private readonly int propertyId;
+        private readonly float value;
 
         public ScreenEffectPass(string property, float value)
         {
             Property = property;
-            Value = value;
+            this.value = value;
             propertyId = Shader.PropertyToID(property);
             renderPassEvent = UnityEngine.Rendering.Universal.RenderPassEvent.AfterRenderingPostProcessing;
         }
 
         public string Property { get; }
-        public float Value { get; set; }
 
         public override void Execute(UnityEngine.Rendering.ScriptableRenderContext context, ref UnityEngine.Rendering.Universal.RenderingData renderingData)
         {
             var cmd = new UnityEngine.Rendering.CommandBuffer { name = Property };
-            cmd.SetGlobalFloat(propertyId, Value);
+            cmd.SetGlobalFloat(propertyId, value);
             context.ExecuteCommandBuffer(cmd);
         }
     }
@@ -163,24 +128,20 @@ namespace Game.Rendering.Blur
 {
     using UnityEngine.Rendering.Universal;
 
-    /// <summary>Blurs the picture behind the menus; drawn while Enabled (the pause menu sets it while open).</summary>
+    /// <summary>Blurs the picture behind the menus; drawn while Enabled.</summary>
     public class BlurFeature : ScriptableRendererFeature
     {
         public static bool Enabled { get; set; }
 
-        public float blurRadius = 2f;
-
         private ScreenEffectPass pass;
 
-        public override void Create() => pass = new ScreenEffectPass("_BlurRadius", blurRadius);
+        public override void Create() => pass = new ScreenEffectPass("_BlurRadius", 2f);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData)
         {
-            if (!Enabled)
-                return;
-            pass.Value = blurRadius;
-            renderer.EnqueuePass(pass);
+            if (Enabled)
+                renderer.EnqueuePass(pass);
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the game's HUD classes: the gameplay HUD canvas, world-space icons, name tags, the interact and weapon
 // reticles, the lock-on marker, air horn target indicators, the giant form timer, text popups and button prompts.
 using System.Runtime.CompilerServices;
-using TMPro;
 using UnityEngine;
 
 /// <summary>Lays HUD elements out over the game camera's view of a world point.</summary>
@@ -51,14 +50,13 @@ public class GameplayScreenspaceUiCanvas : SingletonBehaviour<GameplayScreenspac
     }
 }
 
-/// <summary>How a kind of world-space icon sits: its offset from the thing it follows and its margin at the screen's edge.</summary>
+/// <summary>How a kind of world-space icon sits: its offset from the thing it follows.</summary>
 public class WorldspaceIconUiSettings : ScriptableObject
 {
     public Vector3 worldOffset;
-    public float screenEdgeMargin = 40f;
 }
 
-/// <summary>An icon over a world point; off screen it is held at the screen's edge in the point's direction.</summary>
+/// <summary>An icon over a world point, placed while the point is on screen.</summary>
 public class WorldspaceIconUi : MonoBehaviour, IPostPostLateBUpdateCallback
 {
     [SerializeField] private WorldspaceIconUiSettings settings;
@@ -66,9 +64,6 @@ public class WorldspaceIconUi : MonoBehaviour, IPostPostLateBUpdateCallback
     private Vector3 worldPosition;
     private bool isOffscreen;
 
-    public WorldspaceIconUiSettings Settings => settings;
-    public Transform Parent => parent;
-    public Vector3 WorldPosition => worldPosition;
     public bool IsOffscreen => isOffscreen;
 
     /// <summary>Follows <paramref name="parent"/> (plus the settings' offset), or stays at a fixed point without one.</summary>
@@ -89,30 +84,8 @@ public class WorldspaceIconUi : MonoBehaviour, IPostPostLateBUpdateCallback
         if (parent != null)
             worldPosition = parent.position + (settings != null ? settings.worldOffset : Vector3.zero);
         isOffscreen = IsOffscreen();
-        Camera camera = GameManager.Camera;
-        if (camera == null)
-            return;
-
-        Vector3 screen = camera.WorldToScreenPoint(worldPosition);
         if (!isOffscreen)
-        {
-            transform.position = new Vector3(screen.x, screen.y, 0f);
-            return;
-        }
-
-        // Off screen: the direction from the screen's centre, scaled to the edge less the margin. A point behind
-        // the camera projects mirrored, so its direction is reversed, and it always goes to the edge (straight
-        // behind: the bottom edge).
-        var centre = new Vector2(Screen.width, Screen.height) * 0.5f;
-        Vector2 offset = new Vector2(screen.x, screen.y) - centre;
-        bool behind = screen.z < 0f;
-        if (behind)
-            offset = offset.sqrMagnitude > 0.01f ? -offset : Vector2.down;
-        float margin = settings != null ? settings.screenEdgeMargin : 0f;
-        float fit = Mathf.Max(Mathf.Abs(offset.x) / Mathf.Max(1f, centre.x - margin), Mathf.Abs(offset.y) / Mathf.Max(1f, centre.y - margin));
-        if (fit > 1f || behind)
-            offset /= fit;
-        transform.position = new Vector3(centre.x + offset.x, centre.y + offset.y, 0f);
+            HudLayout.TryPlace(transform, worldPosition);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IsOffscreen()
@@ -155,25 +128,20 @@ public class WorldspaceIconManager : SingletonBehaviour<WorldspaceIconManager>
     public WorldspaceIconUi AddTeammateIcon(PlayerInfo player) => AddIcon(player.transform, teammateIconSettings);
 }
 
-/// <summary>A name over a player (or over anything else, with no player).</summary>
+/// <summary>A name tag over a player (or over anything else, with no player); its text isn't kept.</summary>
 public class NameTagUi : MonoBehaviour, IPostPostLateBUpdateCallback
 {
     [SerializeField] private Vector3 worldOffset = new Vector3(0f, 2.5f, 0f);
-    [SerializeField] private TMP_Text nameLabel;
     private Transform target;
     private PlayerInfo playerInfo;
     private bool nameTagIsPlayer;
     private Vector3 worldPosition;
-
-    public Vector3 WorldPosition => worldPosition;
 
     public void Initialize(Transform target, PlayerInfo player, string displayName)
     {
         this.target = target != null ? target : player != null ? player.transform : null;
         playerInfo = player;
         nameTagIsPlayer = player != null;
-        if (nameLabel != null)
-            nameLabel.text = displayName;
     }
 
     private void OnEnable() => BUpdate.RegisterCallback(this, BUpdateLoopType.PostPostLateBUpdate);
@@ -194,9 +162,6 @@ public class NameTagUi : MonoBehaviour, IPostPostLateBUpdateCallback
 public class UiVisibilityController : MonoBehaviour
 {
     private CanvasGroup canvasGroup;
-    private bool isVisible = true;
-
-    public bool IsVisible => isVisible;
 
     private void Awake()
     {
@@ -205,52 +170,11 @@ public class UiVisibilityController : MonoBehaviour
             canvasGroup = gameObject.AddComponent<CanvasGroup>();
     }
 
-    public void SetVisible(bool visible)
-    {
-        isVisible = visible;
-        canvasGroup.alpha = visible ? 1f : 0f;
-    }
+    public void SetVisible(bool visible) => canvasGroup.alpha = visible ? 1f : 0f;
 }
 
-/// <summary>
-/// A binding's icon from the current device's icon set, then its text, on a TMP label; refreshed when the game
-/// switches the device type.
-/// </summary>
-public class ButtonPrompt : MonoBehaviour
-{
-    [SerializeField] private string bindingPath;
-    [SerializeField] private string text;
-    [SerializeField] private TMP_Text label;
-
-    public TMP_Text Label => label;
-
-    public void SetBinding(string bindingPath, string text)
-    {
-        this.bindingPath = bindingPath;
-        this.text = text;
-        Refresh();
-    }
-
-    private void Awake()
-    {
-        if (label == null)
-            label = HudLayout.Child<TextMeshProUGUI>(this, "Label");
-    }
-
-    private void OnEnable()
-    {
-        InputManager.SwitchedInputDeviceType += Refresh;
-        Refresh();
-    }
-
-    private void OnDisable() => InputManager.SwitchedInputDeviceType -= Refresh;
-
-    public void Refresh()
-    {
-        string icon = InputManager.CurrentDeviceIconSet?.GetSpriteTag(bindingPath);
-        label.text = icon != null ? icon + " " + text : text;
-    }
-}
+/// <summary>A button's prompt, shown beside the interact reticle.</summary>
+public class ButtonPrompt : MonoBehaviour { }
 
 /// <summary>The interact reticle and its button prompt, over the last thing the player could interact with.</summary>
 public class TargetReticleUi : MonoBehaviour, IPostPostLateBUpdateCallback
@@ -271,10 +195,7 @@ public class TargetReticleUi : MonoBehaviour, IPostPostLateBUpdateCallback
         if (reticleVisibilityController == null)
             reticleVisibilityController = HudLayout.Child<UiVisibilityController>(this, "Interact reticle");
         if (interactButtonPrompt == null)
-        {
             interactButtonPrompt = HudLayout.Child<ButtonPrompt>(this, "Interact prompt");
-            interactButtonPrompt.SetBinding("<Gamepad>/buttonWest", "Interact");
-        }
     }
 
     private void OnEnable() => BUpdate.RegisterCallback(this, BUpdateLoopType.PostPostLateBUpdate);
@@ -298,8 +219,6 @@ public class TargetReticleUi : MonoBehaviour, IPostPostLateBUpdateCallback
 /// <summary>A weapon's reticle; shown by the reticle manager.</summary>
 public class Reticle : MonoBehaviour
 {
-    public bool IsShown => gameObject.activeSelf;
-
     public void SetShown(bool shown)
     {
         if (gameObject.activeSelf != shown)
@@ -390,7 +309,6 @@ public class ReticleManager : SingletonBehaviour<ReticleManager>, IBUpdateCallba
         ItemType.ElephantGun => elephantGunReticle,
         ItemType.RocketLauncher => rocketLauncherReticle,
         ItemType.FreezeBomb => freezeBombReticle,
-        ItemType.FlashCamera => flashCameraReticle,
         ItemType.Thunderstorm => thunderstormReticle,
         ItemType.Railgun => firstPersonAim ? railgunZoomReticle : railgunNonZoomReticle,
         _ => null,
@@ -406,7 +324,6 @@ public class LockOnTargetUi : MonoBehaviour, ILateBUpdateCallback
     private bool isVisible;
 
     public Transform Container => container;
-    public bool IsVisible => isVisible;
 
     public void SetTarget(LockOnTarget target) => this.target = target;
 

@@ -150,12 +150,6 @@ public class GameControls
         Gameplay.Move.Enable();
     }
 
-    public void Disable()
-    {
-        Camera.Look.Disable();
-        Gameplay.Move.Disable();
-    }
-
     public readonly struct CameraActions
     {
         public CameraActions(InputAction look) => Look = look;

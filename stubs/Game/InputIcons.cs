@@ -29,8 +29,6 @@ public class InputIconCollection : ScriptableObject
 {
     [SerializeField] private InputIcon[] icons = Array.Empty<InputIcon>();
 
-    public InputIcon[] Icons => icons;
-
     public void SetIcons(params InputIcon[] newIcons) => icons = newIcons ?? Array.Empty<InputIcon>();
 
     public InputIcon GetIcon(string bindingPath)

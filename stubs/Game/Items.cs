@@ -14,7 +14,6 @@ public enum ItemType
     RocketLauncher,
     Railgun,
     FreezeBomb,
-    FlashCamera,
     Thunderstorm,
 }
 
@@ -54,13 +53,13 @@ public class PlayerInventory : NetworkBehaviour
 
     private static readonly RaycastHit[] Hits = new RaycastHit[64];
 
-    /// <summary>Where each barrel ends, in the hand's space; a barrel points along the hand's forward.</summary>
-    public Vector3 DuelingPistolBarrelEnd = new Vector3(0f, 0.05f, 0.25f);
-    public Vector3 ElephantGunBarrelEnd = new Vector3(0f, 0.05f, 0.8f);
-    public Vector3 RocketLauncherBarrelFrontEnd = new Vector3(0f, 0.1f, 0.7f);
-    public Vector3 RailgunBeamOrigin = new Vector3(0f, 0.05f, 0.9f);
-    /// <summary>Where the eye sits behind the railgun's scope, from the player.</summary>
-    public Vector3 RailgunScopeEyePosition = new Vector3(0.15f, 1.5f, 0.2f);
+    // Where each barrel ends, in the hand's space; a barrel points along the hand's forward.
+    private static readonly Vector3 DuelingPistolBarrelEnd = new Vector3(0f, 0.05f, 0.25f);
+    private static readonly Vector3 ElephantGunBarrelEnd = new Vector3(0f, 0.05f, 0.8f);
+    private static readonly Vector3 RocketLauncherBarrelFrontEnd = new Vector3(0f, 0.1f, 0.7f);
+    private static readonly Vector3 RailgunBeamOrigin = new Vector3(0f, 0.05f, 0.9f);
+    // Where the eye sits behind the railgun's scope, from the player.
+    private static readonly Vector3 RailgunScopeEyePosition = new Vector3(0.15f, 1.5f, 0.2f);
 
     private bool wasAimingItem;
 

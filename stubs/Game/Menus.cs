@@ -9,25 +9,19 @@ using UnityEngine.UI;
 /// <summary>The main menu; it has an instance while it is up.</summary>
 public class MainMenu : SingletonBehaviour<MainMenu> { }
 
-/// <summary>The pause menu; the game is paused, and the picture blurred behind it, while one is enabled.</summary>
+/// <summary>The pause menu; the game is paused while one is enabled.</summary>
 public class PauseMenu : MonoBehaviour
 {
     private static PauseMenu open;
 
     public static bool IsPaused => open != null;
 
-    private void OnEnable()
-    {
-        open = this;
-        Game.Rendering.Blur.BlurFeature.Enabled = true;
-    }
+    private void OnEnable() => open = this;
 
     private void OnDisable()
     {
-        if (open != this)
-            return;
-        open = null;
-        Game.Rendering.Blur.BlurFeature.Enabled = false;
+        if (open == this)
+            open = null;
     }
 }
 
@@ -153,10 +147,11 @@ public class MainMenuBackgroundHandler : MonoBehaviour
 /// <summary>The main menu's scene: its camera slides back and forth between two points, easing at each end.</summary>
 public class MainMenuScenario : MonoBehaviour
 {
+    private const float SlideSeconds = 20f;
+
     [SerializeField] private Transform cameraTransform;
     [SerializeField] private Transform cameraPointA;
     [SerializeField] private Transform cameraPointB;
-    [SerializeField] private float slideSeconds = 20f;
 
     public Transform CameraTransform => cameraTransform;
 
@@ -171,7 +166,7 @@ public class MainMenuScenario : MonoBehaviour
     {
         if (cameraTransform == null || cameraPointA == null || cameraPointB == null)
             return;
-        float t = Mathf.SmoothStep(0f, 1f, Mathf.PingPong(Time.time / slideSeconds, 1f));
+        float t = Mathf.SmoothStep(0f, 1f, Mathf.PingPong(Time.time / SlideSeconds, 1f));
         cameraTransform.SetPositionAndRotation(
             Vector3.Lerp(cameraPointA.position, cameraPointB.position, t),
             Quaternion.Slerp(cameraPointA.rotation, cameraPointB.rotation, t));

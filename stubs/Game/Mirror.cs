@@ -16,8 +16,14 @@ namespace Mirror
     {
         private NetworkIdentity identity;
 
-        public NetworkIdentity netIdentity => identity != null ? identity : identity = GetComponent<NetworkIdentity>();
-
-        public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
+        public bool isLocalPlayer
+        {
+            get
+            {
+                if (identity == null)
+                    identity = GetComponent<NetworkIdentity>();
+                return identity != null && identity.isLocalPlayer;
+            }
+        }
     }
 }

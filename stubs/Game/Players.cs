@@ -105,40 +105,28 @@ public class PlayerInfo : NetworkBehaviour
 
 /// <summary>
 /// Walks the local player with the Move input relative to where the camera looks, turns them toward their target
-/// yaw, and keeps the knocked-out and respawning states and the character's scale.
+/// yaw, and keeps the knocked-out state and the character's scale.
 /// </summary>
 public class PlayerMovement : NetworkBehaviour
 {
-    public float MoveSpeed = 5f;
-    public float TurnSpeed = 720f;
-    public float KnockoutRecoveryDuration = 1f;
-    public float RespawnDuration = 1.5f;
-    public float DrowningDuration = 2f;
+    private const float MoveSpeed = 5f;
+    private const float TurnSpeed = 720f;
+    private const float KnockoutRecoveryDuration = 1f;
 
-    /// <summary>The character's own size; items such as the jumbo burger multiply it for a while.</summary>
     public float CharacterScale = 1f;
 
-    private float scaleMultiplier = 1f;
-    private float scaleMultiplierTimeLeft;
     private float knockedOutTimeLeft;
     private float recoveringTimeLeft;
-    private float drowningTimeLeft;
-    private float respawningTimeLeft;
-    private Vector3 respawnPosition;
 
     public Vector3 Velocity { get; private set; }
     public float TargetYaw { get; private set; }
 
     public bool IsKnockedOutOrRecovering => knockedOutTimeLeft > 0f || recoveringTimeLeft > 0f;
-    public bool IsRespawningOrDrowning => drowningTimeLeft > 0f || respawningTimeLeft > 0f;
 
-    public float GetEffectiveCharacterScale() => CharacterScale * (scaleMultiplierTimeLeft > 0f ? scaleMultiplier : 1f);
+    /// <summary>Set by the game (here the host) while the player drowns or waits to respawn.</summary>
+    public bool IsRespawningOrDrowning { get; set; }
 
-    public void MultiplyScale(float multiplier, float duration)
-    {
-        scaleMultiplier = multiplier;
-        scaleMultiplierTimeLeft = duration;
-    }
+    public float GetEffectiveCharacterScale() => CharacterScale;
 
     /// <summary>Knocks the player out for the duration; they then take the recovery time to get up.</summary>
     public void KnockOut(float duration)
@@ -147,26 +135,13 @@ public class PlayerMovement : NetworkBehaviour
         recoveringTimeLeft = 0f;
     }
 
-    /// <summary>Brings the player back at the position after the respawn time, first drowning if they fell in water.</summary>
-    public void Respawn(Vector3 position, bool drowning = false)
-    {
-        respawnPosition = position;
-        drowningTimeLeft = drowning ? DrowningDuration : 0f;
-        respawningTimeLeft = RespawnDuration;
-    }
-
     private void Update()
     {
         float dt = Time.deltaTime;
-        scaleMultiplierTimeLeft -= dt;
         if (knockedOutTimeLeft > 0f && (knockedOutTimeLeft -= dt) <= 0f)
             recoveringTimeLeft = KnockoutRecoveryDuration;
         else if (recoveringTimeLeft > 0f)
             recoveringTimeLeft -= dt;
-        if (drowningTimeLeft > 0f)
-            drowningTimeLeft -= dt;
-        else if (respawningTimeLeft > 0f && (respawningTimeLeft -= dt) <= 0f)
-            transform.position = respawnPosition;
 
         if (!isLocalPlayer)
             return;
@@ -246,8 +221,7 @@ public class PlayerMovement : NetworkBehaviour
 /// <summary>The player as a golfer: a swing is aimed, then charged while the button is held, then swung.</summary>
 public class PlayerGolfer : NetworkBehaviour
 {
-    public float ChargeDuration = 1.5f;
-    public float SwingDuration = 0.6f;
+    private const float SwingDuration = 0.6f;
 
     private enum SwingState
     {
@@ -264,9 +238,6 @@ public class PlayerGolfer : NetworkBehaviour
     public bool IsChargingSwing => state == SwingState.Charging;
     public bool IsSwinging => state == SwingState.Swinging;
 
-    /// <summary>How far the swing is charged, 0 to 1.</summary>
-    public float SwingPower { get; private set; }
-
     public void StartAimingSwing()
     {
         if (state == SwingState.None)
@@ -281,10 +252,8 @@ public class PlayerGolfer : NetworkBehaviour
 
     public void StartChargingSwing()
     {
-        if (state != SwingState.Aiming)
-            return;
-        state = SwingState.Charging;
-        SwingPower = 0f;
+        if (state == SwingState.Aiming)
+            state = SwingState.Charging;
     }
 
     public void ReleaseSwing()
@@ -297,9 +266,7 @@ public class PlayerGolfer : NetworkBehaviour
 
     private void Update()
     {
-        if (state == SwingState.Charging)
-            SwingPower = Mathf.Min(1f, SwingPower + Time.deltaTime / ChargeDuration);
-        else if (state == SwingState.Swinging && (swingTimeLeft -= Time.deltaTime) <= 0f)
+        if (state == SwingState.Swinging && (swingTimeLeft -= Time.deltaTime) <= 0f)
             state = SwingState.None;
     }
 
@@ -371,17 +338,13 @@ public class GolfCartInfo : MonoBehaviour
     public GolfCartMovement Movement => movement != null ? movement : movement = GetComponentInChildren<GolfCartMovement>(true);
 }
 
-/// <summary>The driven body of a golf cart: it turns at its steering rate while moving at its speed.</summary>
+/// <summary>The driven body of a golf cart: it turns at its steering rate, in degrees per second.</summary>
 public class GolfCartMovement : MonoBehaviour
 {
-    public float Speed;
     public float SteeringRate;
 
-    private void Update()
-    {
+    private void Update() =>
         transform.rotation = Quaternion.Euler(0f, SteeringRate * Time.deltaTime, 0f) * transform.rotation;
-        transform.position += transform.forward * (Speed * Time.deltaTime);
-    }
 }
 
 /// <summary>A seat in a golf cart; the default is no seat.</summary>

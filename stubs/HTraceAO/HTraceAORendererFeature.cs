@@ -36,15 +36,9 @@ namespace HTraceAO.Rendering.URP.Infrastructure
         public int width;
         public int height;
         public float fieldOfView;
-        /// <summary>Pixels per metre at one metre: the pixel height over the frustum's height there.</summary>
-        public float pixelsPerMetre;
         public Matrix4x4 projection;
-        public Matrix4x4 nonJitteredProjection;
         public Matrix4x4 worldToCamera;
         public int historyKey;
-        /// <summary>The history's view-projection from the draw before, uploaded for reprojection.</summary>
-        public Matrix4x4 previousViewProjection;
-        /// <summary>The depth-to-view factors as uploaded.</summary>
         public Vector4 depthToViewParams;
     }
 
@@ -87,19 +81,19 @@ namespace HTraceAO.Rendering.URP.Infrastructure
             draw.height = camera.scaledPixelHeight;
             cmd.SetGlobalVector(g_HResolutionAO, new Vector4(draw.width, draw.height, 1f / draw.width, 1f / draw.height));
             draw.fieldOfView = camera.fieldOfView;
-            draw.pixelsPerMetre = camera.pixelHeight / (2f * Mathf.Tan(draw.fieldOfView * 0.5f * Mathf.Deg2Rad));
-            cmd.SetGlobalFloat(g_HRadiusScaleAO, draw.pixelsPerMetre);
+            // Pixels per metre at one metre: the pixel height over the frustum's height there.
+            cmd.SetGlobalFloat(g_HRadiusScaleAO, camera.pixelHeight / (2f * Mathf.Tan(draw.fieldOfView * 0.5f * Mathf.Deg2Rad)));
             draw.projection = camera.projectionMatrix;
             cmd.SetGlobalMatrix(g_HProjectionAO, draw.projection);
-            draw.nonJitteredProjection = camera.nonJitteredProjectionMatrix;
+            Matrix4x4 nonJitteredProjection = camera.nonJitteredProjectionMatrix;
             draw.worldToCamera = camera.worldToCameraMatrix;
 
             History history = AcquireHistory(camera.GetHashCode(), Time.frameCount);
             draw.historyKey = history.key;
             draw.frame = history.lastFrame;
-            draw.previousViewProjection = history.viewProjection;
+            // The view-projection from the draw before, for reprojection.
             cmd.SetGlobalMatrix(g_HPrevViewProjectionAO, history.viewProjection);
-            history.viewProjection = draw.nonJitteredProjection * draw.worldToCamera;
+            history.viewProjection = nonJitteredProjection * draw.worldToCamera;
 
             SetDepthToViewParams(cmd, camera);
             cmd.EnableShaderKeyword(OcclusionKeyword);

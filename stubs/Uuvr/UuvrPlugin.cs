@@ -17,14 +17,11 @@ namespace Uuvr
         private VrCamera.VrCamera _vrCamera;
         private VrUiManager _ui;
 
-        public static UuvrPlugin Instance { get; private set; }
-
         /// <summary>Whether a VR display runs, as this plugin last saw it.</summary>
         public bool VrRunning { get; private set; }
 
         private void Awake()
         {
-            Instance = this;
             ModConfiguration.Instance = new ModConfiguration(Config);
         }
 
@@ -45,7 +42,6 @@ namespace Uuvr
         private void OnDestroy()
         {
             if (VrRunning) StopVr();
-            if (Instance == this) Instance = null;
         }
 
         private void StartVr()

@@ -13,10 +13,9 @@ namespace Uuvr.VrUi
     [DefaultExecutionOrder(10001)]
     public class VrUiManager : MonoBehaviour
     {
-        public Transform Container { get; private set; }
         public Transform Quad { get; private set; }
-        public RenderTexture Texture { get; private set; }
 
+        private Transform _container;
         private Material _material;
 
         internal static VrUiManager Create()
@@ -30,16 +29,16 @@ namespace Uuvr.VrUi
 
         private void Build()
         {
-            Texture = new RenderTexture(Mathf.Max(1, Screen.width), Mathf.Max(1, Screen.height), 24) { name = "VrUiTexture" };
-            Container = new GameObject("VrUiContainer").transform;
-            Container.SetParent(transform, false);
+            var texture = new RenderTexture(Mathf.Max(1, Screen.width), Mathf.Max(1, Screen.height), 24) { name = "VrUiTexture" };
+            _container = new GameObject("VrUiContainer").transform;
+            _container.SetParent(transform, false);
             GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
             quad.name = "VrUiQuad";
             // The screen doesn't stop raycasts.
             Destroy(quad.GetComponent<Collider>());
             Quad = quad.transform;
-            Quad.SetParent(Container, false);
-            _material = new Material(Shader.Find("UI/Default")) { name = "VrUiMaterial", mainTexture = Texture };
+            Quad.SetParent(_container, false);
+            _material = new Material(Shader.Find("UI/Default")) { name = "VrUiMaterial", mainTexture = texture };
             var renderer = quad.GetComponent<Renderer>();
             renderer.sharedMaterial = _material;
             renderer.sortingLayerID = UiSorting.LastLayerId;
@@ -50,11 +49,11 @@ namespace Uuvr.VrUi
                 var mirror = new GameObject("VrUiMirrorCamera");
                 mirror.transform.SetParent(transform, false);
                 mirror.AddComponent<Camera>();
-                mirror.AddComponent<ScreenMirrorPatchMode>().Target = Texture;
+                mirror.AddComponent<ScreenMirrorPatchMode>().Target = texture;
             }
             else
             {
-                gameObject.AddComponent<CanvasRedirectPatchMode>().SetUp(Texture);
+                gameObject.AddComponent<CanvasRedirectPatchMode>().SetUp(texture);
             }
 
             Place(true);
@@ -69,7 +68,7 @@ namespace Uuvr.VrUi
             if (vr != null && vr.ParentCamera != null)
             {
                 vr.GetTrackingFrame(out Vector3 position, out Quaternion rotation);
-                Container.SetPositionAndRotation(position, rotation);
+                _container.SetPositionAndRotation(position, rotation);
             }
 
             if (!screen) return;
@@ -81,10 +80,7 @@ namespace Uuvr.VrUi
             _material.renderQueue = config.VrUiRenderQueue.Value;
         }
     }
-}
 
-namespace Uuvr.VrUi
-{
     /// <summary>How what UUVR draws in the headset sorts: the floating screen is on the last sorting layer, just
     /// below the top of the order range, so a few renderers can still be sorted after it.</summary>
     public static class UiSorting

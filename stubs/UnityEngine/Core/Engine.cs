@@ -27,7 +27,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Application
     {
@@ -56,7 +56,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow }
 
     public struct RefreshRate
     {
@@ -73,37 +73,20 @@ namespace UnityEngine
         public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
     }
 
+    // A fixed 1920 x 1080 window at 60 Hz; nothing here resizes it.
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static int width => 1920;
+        public static int height => 1080;
+        public static FullScreenMode fullScreenMode => FullScreenMode.FullScreenWindow;
         public static Resolution currentResolution =>
-            new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = (uint)s_RefreshRate, denominator = 1 } };
-        private static int s_RefreshRate = 60;
-
-        // The host sets the window size (and refresh rate) through this, as the player's settings would.
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate)
-        {
-            SetResolution(width, height, fullscreenMode);
-            if (preferredRefreshRate.value > 0) s_RefreshRate = (int)Math.Round(preferredRefreshRate.value);
-        }
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
-        {
-            Screen.width = Math.Max(1, width);
-            Screen.height = Math.Max(1, height);
-            fullScreenMode = fullscreenMode;
-        }
+            new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Write(message, LogType.Log);
-        public static void Log(object message, Object context) => Write(message, LogType.Log);
         public static void LogWarning(object message) => Write(message, LogType.Warning);
-        public static void LogWarning(object message, Object context) => Write(message, LogType.Warning);
         public static void LogError(object message) => Write(message, LogType.Error);
-        public static void LogError(object message, Object context) => Write(message, LogType.Error);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) =>
             Application.Log($"{exception.GetType().FullName}: {exception.Message}", exception.StackTrace ?? "", LogType.Exception);
@@ -130,7 +113,6 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) : this(time, value, 0, 0) { }
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
@@ -140,15 +122,9 @@ namespace UnityEngine
     [Serializable]
     public class AnimationCurve
     {
-        private List<Keyframe> m_Keys = new List<Keyframe>();
+        private List<Keyframe> m_Keys;
 
-        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
-
-        public Keyframe[] keys
-        {
-            get => m_Keys.ToArray();
-            set => m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList();
-        }
+        public AnimationCurve(params Keyframe[] keys) => m_Keys = (keys ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList();
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
 

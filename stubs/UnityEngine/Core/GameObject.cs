@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube, Quad }
 
     public sealed class GameObject : Object
     {
@@ -17,7 +17,6 @@ namespace UnityEngine
         internal string m_Tag = "Untagged";
         internal SceneData m_Scene;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -30,7 +29,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -104,8 +102,7 @@ namespace UnityEngine
                 return null;
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
+                if (req.m_Type0 != null && GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
             AttachComponent(c, true);
             return c;
@@ -132,8 +129,6 @@ namespace UnityEngine
                 if (c.GetType().Name == type && !c.m_Destroyed) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public bool TryGetComponent(Type type, out Component component) => (component = GetComponent(type)) != null;
 
         public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
         public void GetComponents<T>(List<T> results)
@@ -142,71 +137,40 @@ namespace UnityEngine
             foreach (Component c in m_Components)
                 if (c is T t && !c.m_Destroyed) results.Add(t);
         }
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_Components)
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
-            return list.ToArray();
-        }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectChildren(type, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : null;
-        }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
             var list = new List<Component>();
-            CollectChildren(typeof(T), includeInactive, list, false);
+            CollectChildren(typeof(T), includeInactive, list);
             foreach (Component c in list) results.Add((T)(object)c);
         }
 
-        private void CollectChildren(Type type, bool includeInactive, List<Component> list, bool firstOnly)
+        private void CollectChildren(Type type, bool includeInactive, List<Component> list)
         {
             if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in m_Components)
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed)
-                {
-                    list.Add(c);
-                    if (firstOnly) return;
-                }
+                if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
             foreach (Transform child in m_Transform.m_Children)
-            {
-                child.m_GameObject.CollectChildren(type, includeInactive, list, firstOnly);
-                if (firstOnly && list.Count > 0) return;
-            }
+                child.m_GameObject.CollectChildren(type, includeInactive, list);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             T[] all = GetComponentsInParent<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            for (Transform t = m_Transform; t is not null; t = t.m_Parent)
-                if ((includeInactive || t.m_GameObject.activeInHierarchy) && t.m_GameObject.GetComponent(type) is Component c) return c;
-            return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -252,8 +216,6 @@ namespace UnityEngine
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
             }
@@ -276,9 +238,6 @@ namespace UnityEngine
                 case PrimitiveType.Quad:
                     Quad(new Vector3(-0.5f, -0.5f, 0), new Vector3(-0.5f, 0.5f, 0), new Vector3(0.5f, 0.5f, 0), new Vector3(0.5f, -0.5f, 0));
                     break;
-                case PrimitiveType.Plane:
-                    Quad(new Vector3(-5, 0, -5), new Vector3(-5, 0, 5), new Vector3(5, 0, 5), new Vector3(5, 0, -5));
-                    break;
                 case PrimitiveType.Cube:
                     for (int axis = 0; axis < 3; axis++)
                         foreach (float sign in new[] { -1f, 1f })
@@ -290,26 +249,17 @@ namespace UnityEngine
                         }
                     break;
                 default:
-                    // A lathe: rings (height, radius) around Y, closed at both ends.
-                    var rings = new List<(float y, float r)>();
+                    // The sphere: rings of latitude (height, radius) around Y, from pole to pole.
                     const int Lat = 8, Lon = 16;
-                    if (type == PrimitiveType.Cylinder) rings.AddRange(new[] { (-1f, 0f), (-1f, 0.5f), (1f, 0.5f), (1f, 0f) });
-                    else
-                    {
-                        float offset = type == PrimitiveType.Capsule ? 0.5f : 0f;
-                        for (int i = 0; i <= Lat; i++)
-                        {
-                            float a = MathF.PI * i / Lat, y = -MathF.Cos(a) * 0.5f;
-                            rings.Add((y + (i < Lat / 2 ? -offset : i > Lat / 2 ? offset : 0), MathF.Sin(a) * 0.5f));
-                            if (type == PrimitiveType.Capsule && i == Lat / 2) rings.Add((y + offset, 0.5f));
-                        }
-                        if (type == PrimitiveType.Capsule) rings[Lat / 2] = (-offset, 0.5f);
-                    }
-                    for (int i = 0; i + 1 < rings.Count; i++)
+                    for (int i = 0; i < Lat; i++)
                         for (int j = 0; j < Lon; j++)
                         {
                             float a0 = 2 * MathF.PI * j / Lon, a1 = 2 * MathF.PI * (j + 1) / Lon;
-                            Vector3 P(int ring, float a) => new Vector3(MathF.Cos(a) * rings[ring].r, rings[ring].y, MathF.Sin(a) * rings[ring].r);
+                            Vector3 P(int ring, float a)
+                            {
+                                float lat = MathF.PI * ring / Lat, r = MathF.Sin(lat) * 0.5f;
+                                return new Vector3(MathF.Cos(a) * r, -MathF.Cos(lat) * 0.5f, MathF.Sin(a) * r);
+                            }
                             Quad(P(i, a0), P(i + 1, a0), P(i + 1, a1), P(i, a1));
                         }
                     break;

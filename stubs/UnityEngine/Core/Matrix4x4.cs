@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public struct FrustumPlanes
     {
-        public float left, right, bottom, top, zNear, zFar;
+        public float left, right, bottom, top, zNear;
     }
 
     public struct Matrix4x4 : IEquatable<Matrix4x4>
@@ -52,7 +52,6 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -69,9 +68,6 @@ namespace UnityEngine
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-
         public Vector3 MultiplyPoint(Vector3 p)
         {
             Vector4 r = this * new Vector4(p.x, p.y, p.z, 1);
@@ -84,11 +80,6 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
         public static Matrix4x4 Translate(Vector3 v)
         {
             Matrix4x4 m = identity;
@@ -98,28 +89,11 @@ namespace UnityEngine
 
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
 
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            Vector3 r = q * Vector3.right, u = q * Vector3.up, f = q * Vector3.forward;
-            return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0), new Vector4(u.x, u.y, u.z, 0), new Vector4(f.x, f.y, f.z, 0), new Vector4(0, 0, 0, 1));
-        }
-
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Vector3 r = q * Vector3.right * s.x, u = q * Vector3.up * s.y, f = q * Vector3.forward * s.z;
             return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0), new Vector4(u.x, u.y, u.z, 0), new Vector4(f.x, f.y, f.z, 0), new Vector4(pos.x, pos.y, pos.z, 1));
         }
-
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 r = new Vector3(m00, m10, m20).normalized, u = new Vector3(m01, m11, m21).normalized, f = new Vector3(m02, m12, m22).normalized;
-                return Quaternion.FromBasis(r, u, f);
-            }
-        }
-
-        public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
 
         public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
@@ -141,13 +115,13 @@ namespace UnityEngine
                     return new FrustumPlanes
                     {
                         left = (-m03 - 1) / m00, right = (1 - m03) / m00, bottom = (-m13 - 1) / m11, top = (1 - m13) / m11,
-                        zNear = (m23 + 1) / m22, zFar = (m23 - 1) / m22
+                        zNear = (m23 + 1) / m22
                     };
-                float n = m23 / (m22 - 1), f = m23 / (m22 + 1);
+                float n = m23 / (m22 - 1);
                 return new FrustumPlanes
                 {
                     left = n * (m02 - 1) / m00, right = n * (m02 + 1) / m00, bottom = n * (m12 - 1) / m11, top = n * (m12 + 1) / m11,
-                    zNear = n, zFar = f
+                    zNear = n
                 };
             }
         }
@@ -159,16 +133,6 @@ namespace UnityEngine
             m22 = -2 / (zFar - zNear), m23 = -(zFar + zNear) / (zFar - zNear),
             m33 = 1
         };
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var t = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) t[i, j] = this[j, i];
-                return t;
-            }
-        }
 
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 m)
@@ -197,19 +161,6 @@ namespace UnityEngine
             var inv = new Matrix4x4();
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) inv[i, j] = (float)a[i, 4 + j];
             return inv;
-        }
-
-        public float determinant
-        {
-            get
-            {
-                Matrix4x4 m = this;
-                float Det3(int r0, int r1, int r2, int c0, int c1, int c2) =>
-                    m[r0, c0] * (m[r1, c1] * m[r2, c2] - m[r1, c2] * m[r2, c1])
-                    - m[r0, c1] * (m[r1, c0] * m[r2, c2] - m[r1, c2] * m[r2, c0])
-                    + m[r0, c2] * (m[r1, c0] * m[r2, c1] - m[r1, c1] * m[r2, c0]);
-                return m00 * Det3(1, 2, 3, 1, 2, 3) - m01 * Det3(1, 2, 3, 0, 2, 3) + m02 * Det3(1, 2, 3, 0, 1, 3) - m03 * Det3(1, 2, 3, 0, 1, 2);
-            }
         }
 
         public bool Equals(Matrix4x4 o)

@@ -11,9 +11,8 @@ namespace UnityEngine.SceneManagement
         private static int s_NextHandle;
         internal readonly int handle = ++s_NextHandle;
         internal readonly string name;
-        internal readonly int buildIndex;
         internal bool isLoaded = true;
-        internal SceneData(string name, int buildIndex) { this.name = name; this.buildIndex = buildIndex; }
+        internal SceneData(string name) => this.name = name;
     }
 
     public enum LoadSceneMode { Single, Additive }
@@ -25,24 +24,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Data?.handle ?? 0;
         public string name => m_Data?.name;
-        public int buildIndex => m_Data?.buildIndex ?? -1;
-        public bool isLoaded => m_Data != null && m_Data.isLoaded;
         public bool IsValid() => m_Data != null && m_Data.isLoaded;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var list = new List<GameObject>();
-            GetRootGameObjects(list);
-            return list.ToArray();
-        }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            if (!IsValid()) return;
-            foreach (Transform t in Transform.Roots)
-                if (t.m_GameObject is GameObject go && !go.m_Destroyed && go.m_Scene == m_Data) rootGameObjects.Add(go);
-        }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Data == b.m_Data;
         public static bool operator !=(Scene a, Scene b) => a.m_Data != b.m_Data;
@@ -54,13 +36,12 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal static SceneData ActiveSceneData = new SceneData("SampleScene", 0);
+        internal static SceneData ActiveSceneData = new SceneData("SampleScene");
         private static SceneData s_DontDestroyOnLoad;
         private static readonly List<SceneData> s_Loaded = new List<SceneData> { ActiveSceneData };
-        private static int s_NextBuildIndex = 1;
 
         internal static SceneData DontDestroyOnLoadScene =>
-            s_DontDestroyOnLoad ??= new SceneData("DontDestroyOnLoad", -1);
+            s_DontDestroyOnLoad ??= new SceneData("DontDestroyOnLoad");
 
         public static event UnityAction<Scene, Scene> activeSceneChanged;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
@@ -81,7 +62,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
-            var data = new SceneData(sceneName, s_NextBuildIndex++);
+            var data = new SceneData(sceneName);
             if (mode == LoadSceneMode.Additive)
             {
                 s_Loaded.Add(data);

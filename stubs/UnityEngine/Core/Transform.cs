@@ -1,13 +1,10 @@
 // Stand-in for UnityEngine.Transform and RectTransform: a real hierarchy with local and world poses.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         // Root transforms in order (their sibling order).
         private static readonly List<Transform> s_Roots = new List<Transform>();
@@ -23,7 +20,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; } }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.normalized; } }
         public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; } }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -54,24 +50,18 @@ namespace UnityEngine
                 return m_Parent is null ? local : m_Parent.localToWorldMatrix * local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 v = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return m_Parent is null ? v : m_Parent.TransformPoint(v);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (m_Parent is not null) p = m_Parent.InverseTransformPoint(p);
             return DivideScale(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition));
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v)
         {
             Vector3 r = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
@@ -88,38 +78,10 @@ namespace UnityEngine
             m_LocalScale.y == 0 ? 0 : v.y / m_LocalScale.y,
             m_LocalScale.z == 0 ? 0 : v.z / m_LocalScale.z);
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-
         // ---- Hierarchy ----
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public void SetParent(Transform parent) => SetParent(parent, true);
-        public void SetParent(Transform parent, bool worldPositionStays) => SetParent(parent, worldPositionStays, true);
-
-        internal void SetParent(Transform parent, bool worldPositionStays, bool notify)
+        public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent is not null && parent.m_Destroyed) parent = null;
             if (ReferenceEquals(parent, m_Parent)) return;
@@ -143,8 +105,7 @@ namespace UnityEngine
                 Vector3 ps = parent is null ? Vector3.one : parent.lossyScale;
                 localScale = new Vector3(ps.x == 0 ? scale.x : scale.x / ps.x, ps.y == 0 ? scale.y : scale.y / ps.y, ps.z == 0 ? scale.z : scale.z / ps.z);
             }
-           
-            if (!notify) return;
+
             if (wasActive != m_GameObject.activeInHierarchy) m_GameObject.PropagateActivation();
             SendParentChanged();
         }
@@ -177,7 +138,6 @@ namespace UnityEngine
 
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
         public bool IsChildOf(Transform parent)
         {
@@ -232,7 +192,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
@@ -267,11 +226,6 @@ namespace UnityEngine
                 Vector2 p = AnchorReference + value;
                 localPosition = new Vector3(p.x, p.y, m_LocalPosition.z);
             }
-        }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, m_LocalPosition.z); }
-            set { anchoredPosition = value; localPosition = new Vector3(m_LocalPosition.x, m_LocalPosition.y, value.z); }
         }
 
         public Vector2 anchorMin { get => m_AnchorMin; set => Relayout(() => m_AnchorMin = value); }

@@ -8,8 +8,6 @@ namespace UnityEngine.InputSystem
     public enum InputActionType
     {
         Value,
-        Button,
-        PassThrough,
     }
 
     public class InputAction
@@ -19,14 +17,11 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
             this.name = name;
-            this.type = type;
             if (!string.IsNullOrEmpty(binding)) _bindings.Add(binding);
         }
 
         public string name { get; }
-        public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public IReadOnlyList<string> bindings => _bindings;
 
         public void AddBinding(string path) => _bindings.Add(path);
         public void Enable() => enabled = true;
@@ -40,7 +35,7 @@ namespace UnityEngine.InputSystem
                 var found = new List<InputControl>();
                 foreach (string binding in _bindings)
                 {
-                    // "<Layout>/control/child": the layout is the device's class or one it derives from.
+                    // "<Layout>/control": the layout is the device's class or one it derives from.
                     int close = binding.IndexOf('>');
                     if (!binding.StartsWith("<") || close < 0 || close + 2 > binding.Length) continue;
                     string layout = binding.Substring(1, close - 1);
@@ -64,7 +59,6 @@ namespace UnityEngine.InputSystem
             float bestActuation = -1f;
             foreach (var control in controls)
             {
-                if (!control.device.enabled) continue;
                 object value = control.ReadValueAsObject();
                 if (!(value is TValue))
                     throw new InvalidOperationException($"Cannot read a {typeof(TValue).Name} from {control.path}, a {value.GetType().Name} control.");

@@ -1,5 +1,5 @@
-// Stand-in for Unity's Input System controls (InputControl, ButtonControl, AxisControl, KeyControl, Vector2Control,
-// StickControl, DpadControl): each reads its value from its device's current or previous state.
+// Stand-in for Unity's Input System controls (InputControl, ButtonControl, KeyControl, Vector2Control,
+// DpadControl): each reads its value from its device's current or previous state.
 using System;
 using UnityEngine.InputSystem.Controls;
 
@@ -19,9 +19,6 @@ namespace UnityEngine.InputSystem
 
         public abstract object ReadValueAsObject();
 
-        /// <summary>The child control of that name ("x", "up" ...), if the control has one.</summary>
-        internal virtual InputControl Child(string childName) => null;
-
         public override string ToString() => path;
     }
 
@@ -35,7 +32,6 @@ namespace UnityEngine.InputSystem
             _read = read;
         }
 
-        public TValue value => ReadValue();
         public TValue ReadValue() => _read(false);
         public TValue ReadValueFromPreviousFrame() => _read(true);
         public override object ReadValueAsObject() => ReadValue();
@@ -44,76 +40,27 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class AxisControl : InputControl<float>
-    {
-        public AxisControl(string name, InputDevice device, Func<bool, float> read) : base(name, device, read) { }
-    }
-
-    public class ButtonControl : AxisControl
+    public class ButtonControl : InputControl<float>
     {
         /// <summary>The value at which the button counts as pressed (the Input System's default press point).</summary>
-        public float pressPoint = 0.5f;
+        private const float PressPoint = 0.5f;
 
         public ButtonControl(string name, InputDevice device, Func<bool, float> read) : base(name, device, read) { }
 
-        public bool isPressed => ReadValue() >= pressPoint;
-        public bool wasPressedThisFrame => isPressed && ReadValueFromPreviousFrame() < pressPoint;
-        public bool wasReleasedThisFrame => !isPressed && ReadValueFromPreviousFrame() >= pressPoint;
+        public bool isPressed => ReadValue() >= PressPoint;
+        public bool wasPressedThisFrame => isPressed && ReadValueFromPreviousFrame() < PressPoint;
     }
 
     public class KeyControl : ButtonControl
     {
-        public KeyControl(Key key, InputDevice device, Func<bool, float> read) : base(KeyName(key), device, read)
-        {
-            keyCode = key;
-        }
-
-        public Key keyCode { get; }
-
-        private static string KeyName(Key key)
-        {
-            string text = key.ToString();
-            return char.ToLowerInvariant(text[0]) + text.Substring(1);
-        }
+        /// <summary>Named as the key in lower camel case ("space", "f4").</summary>
+        public KeyControl(Key key, InputDevice device, Func<bool, float> read)
+            : base(char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1), device, read) { }
     }
 
     public class Vector2Control : InputControl<Vector2>
     {
-        public Vector2Control(string name, InputDevice device, Func<bool, Vector2> read) : base(name, device, read)
-        {
-            x = new AxisControl("x", device, previous => read(previous).x);
-            y = new AxisControl("y", device, previous => read(previous).y);
-        }
-
-        public AxisControl x { get; }
-        public AxisControl y { get; }
-
-        internal override InputControl Child(string childName) => childName == "x" ? x : childName == "y" ? y : null;
-    }
-
-    public class StickControl : Vector2Control
-    {
-        public StickControl(string name, InputDevice device, Func<bool, Vector2> read) : base(name, device, read)
-        {
-            up = new ButtonControl("up", device, previous => Mathf.Clamp01(read(previous).y));
-            down = new ButtonControl("down", device, previous => Mathf.Clamp01(-read(previous).y));
-            left = new ButtonControl("left", device, previous => Mathf.Clamp01(-read(previous).x));
-            right = new ButtonControl("right", device, previous => Mathf.Clamp01(read(previous).x));
-        }
-
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-
-        internal override InputControl Child(string childName) => childName switch
-        {
-            "up" => up,
-            "down" => down,
-            "left" => left,
-            "right" => right,
-            _ => base.Child(childName),
-        };
+        public Vector2Control(string name, InputDevice device, Func<bool, Vector2> read) : base(name, device, read) { }
     }
 
     public class DpadControl : Vector2Control
@@ -130,15 +77,6 @@ namespace UnityEngine.InputSystem.Controls
         public ButtonControl down { get; }
         public ButtonControl left { get; }
         public ButtonControl right { get; }
-
-        internal override InputControl Child(string childName) => childName switch
-        {
-            "up" => up,
-            "down" => down,
-            "left" => left,
-            "right" => right,
-            _ => base.Child(childName),
-        };
 
         /// <summary>The d-pad's direction from its four buttons; a diagonal is normalized.</summary>
         internal static Vector2 Vector(bool up, bool down, bool left, bool right)

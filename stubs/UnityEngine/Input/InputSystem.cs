@@ -6,16 +6,6 @@ using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputDeviceChange
-    {
-        Added,
-        Removed,
-        Disconnected,
-        Reconnected,
-        Enabled,
-        Disabled,
-    }
-
     public static class InputSystem
     {
         private static readonly List<InputDevice> s_Devices = new List<InputDevice>();
@@ -24,7 +14,6 @@ namespace UnityEngine.InputSystem
         private static int s_NextDeviceId = 1;
 
         public static event Action onBeforeUpdate;
-        public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
         /// <summary>The devices added and not yet removed, in the order they were added.</summary>
         public static IReadOnlyList<InputDevice> devices => s_Devices;
@@ -38,7 +27,6 @@ namespace UnityEngine.InputSystem
             device.enabled = true;
             s_Devices.Add(device);
             device.MakeCurrent();
-            onDeviceChange?.Invoke(device, InputDeviceChange.Added);
             return device;
         }
 
@@ -50,23 +38,11 @@ namespace UnityEngine.InputSystem
             // Events still queued for the device go with it.
             s_Events.RemoveAll(e => e.device == device);
             device.Removed();
-            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
-        }
-
-        public static void EnableDevice(InputDevice device) => SetEnabled(device, true);
-
-        public static void DisableDevice(InputDevice device) => SetEnabled(device, false);
-
-        private static void SetEnabled(InputDevice device, bool enabled)
-        {
-            if (device.enabled == enabled) return;
-            device.enabled = enabled;
-            onDeviceChange?.Invoke(device, enabled ? InputDeviceChange.Enabled : InputDeviceChange.Disabled);
         }
 
         /// <summary>Queues a new state for the device; it is applied in the next input update (the next frame,
         /// or this one when queued from onBeforeUpdate).</summary>
-        public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1)
+        public static void QueueStateEvent<TState>(InputDevice device, TState state)
             where TState : struct, IInputStateTypeInfo
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
@@ -89,8 +65,6 @@ namespace UnityEngine.InputSystem
             s_Events.Clear();
             foreach (var (device, state) in events)
             {
-                // A disabled device drops its input.
-                if (!device.added || !device.enabled) continue;
                 device.Apply(state);
                 device.MakeCurrent();
             }

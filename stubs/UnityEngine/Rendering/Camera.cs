@@ -1,12 +1,13 @@
 // Stand-in for Unity's Camera: its settings, its view and projection matrices, the point conversions, and the
-// list of enabled cameras. Render() sends it through the current render pipeline (see UniversalRenderPipeline).
+// list of enabled cameras. UniversalRenderPipeline renders them.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    // Color is Unity's alias of SolidColor; the value prints as Color.
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2 }
 
-    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
+    public enum StereoTargetEyeMask { None = 0, Both = 3 }
 
     public sealed class Camera : Behaviour
     {
@@ -97,20 +98,8 @@ namespace UnityEngine
         }
 
         public static Camera[] allCameras => Enabled().ToArray();
-        public static int allCamerasCount => Enabled().Count;
-
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            List<Camera> enabled = Enabled();
-            int count = System.Math.Min(cameras.Length, enabled.Count);
-            for (int i = 0; i < count; i++) cameras[i] = enabled[i];
-            return count;
-        }
 
         private static List<Camera> Enabled() => Live<Camera>().FindAll(camera => camera.isActiveAndEnabled);
-
-        /// <summary>Renders the camera now through the current render pipeline.</summary>
-        public void Render() => UnityEngine.Rendering.Universal.UniversalRenderPipeline.RenderCamera(this);
 
         /// <summary>0 to 1 across the viewport from its bottom-left corner; z is the distance in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)

@@ -40,9 +40,7 @@ namespace UnityEngine
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
         public static Vector4 GetGlobalVector(int nameID) => s_Globals.TryGetValue(nameID, out object v) && v is Vector4 x ? x : default;
         public static void SetGlobalFloat(int nameID, float value) => s_Globals[nameID] = value;
-        public static float GetGlobalFloat(int nameID) => s_Globals.TryGetValue(nameID, out object v) && v is float x ? x : 0f;
         public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => s_Globals[nameID] = value;
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => s_Globals.TryGetValue(nameID, out object v) && v is Matrix4x4 x ? x : default;
     }
 
     public class Material : Object
@@ -94,7 +92,7 @@ namespace UnityEngine.Rendering
 {
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
 
-    public enum StencilOp { Keep, Zero, Replace, IncrementSaturate, DecrementSaturate, Invert, IncrementWrap, DecrementWrap }
+    public enum StencilOp { Keep = 0, Replace = 2 }
 
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum RenderQueue { Geometry = 2000, GeometryLast = 2500, Transparent = 3000 }
 }

@@ -5,20 +5,20 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly = 3 }
 
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided = 4 }
+    public enum LightProbeUsage { Off, BlendProbes }
 
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine
 {
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Auto = 0 }
 
-    public enum LineAlignment { View, TransformZ }
+    public enum LineAlignment { View }
 
     public class Renderer : Component
     {
@@ -183,6 +183,5 @@ namespace UnityEngine
         {
             if (!m_BlendShapes.Contains(shapeName)) m_BlendShapes.Add(shapeName);
         }
-
     }
 }

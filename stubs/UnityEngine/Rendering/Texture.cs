@@ -2,11 +2,11 @@
 // from its header and refuses anything that isn't a PNG.
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
 
     public enum SpriteMeshType { FullRect, Tight }
 
@@ -21,19 +21,11 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; internal set; }
-        public bool isReadable { get; internal set; } = true;
     }
 
     public static class ImageConversion
@@ -55,12 +47,8 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) return false;
             tex.width = width;
             tex.height = height;
-            tex.format = TextureFormat.RGBA32;
-            tex.isReadable = !markNonReadable;
             return true;
         }
-
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         private static int BigEndian(byte[] data, int at) => data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
     }
@@ -71,10 +59,7 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
         }
-
-        public int depth { get; set; }
     }
 
     public struct RenderTextureDescriptor
@@ -95,13 +80,8 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        /// <summary>The pivot in pixels from the rectangle's bottom-left corner.</summary>
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        /// <summary>A sprite on the texture's rectangle; <paramref name="pivot"/> is normalized to the rectangle.</summary>
+        /// <summary>A sprite on the texture's rectangle, which must lie inside the texture.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
         {
@@ -111,13 +91,7 @@ namespace UnityEngine
                 return null;
             }
 
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
-            };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 }

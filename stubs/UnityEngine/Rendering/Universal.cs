@@ -7,27 +7,11 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum RenderPassEvent
-    {
-        BeforeRendering = 0,
-        BeforeRenderingShadows = 50,
-        AfterRenderingShadows = 100,
-        BeforeRenderingPrePasses = 150,
-        AfterRenderingPrePasses = 200,
-        BeforeRenderingOpaques = 250,
-        AfterRenderingOpaques = 300,
-        BeforeRenderingSkybox = 350,
-        AfterRenderingSkybox = 400,
-        BeforeRenderingTransparents = 450,
-        AfterRenderingTransparents = 500,
-        BeforeRenderingPostProcessing = 550,
-        AfterRenderingPostProcessing = 600,
-        AfterRendering = 1000,
-    }
+    public enum RenderPassEvent { AfterRenderingPrePasses = 200, AfterRenderingOpaques = 300, AfterRenderingPostProcessing = 600 }
 
     public enum CameraRenderType { Base, Overlay }
 
-    public enum RenderQueueType { Opaque, Transparent }
+    public enum RenderQueueType { Opaque }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
@@ -161,21 +145,15 @@ namespace UnityEngine.Rendering.Universal
         /// <summary>What a camera rendered for one XR pass (the empty pass outside XR).</summary>
         public sealed class RenderedView
         {
-            internal RenderedView(Camera camera, XRPass xr, RenderTextureDescriptor target, ScriptableRenderPass[] passes)
+            internal RenderedView(XRPass xr, ScriptableRenderPass[] passes)
             {
-                this.camera = camera;
                 this.xr = xr;
-                this.target = target;
                 this.passes = passes;
             }
 
-            public Camera camera { get; }
             public XRPass xr { get; }
-            public RenderTextureDescriptor target { get; }
             public ScriptableRenderPass[] passes { get; }
         }
-
-        public static UniversalRenderPipelineAsset asset => GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
 
         /// <summary>
         /// Host: renders one base camera through the current URP asset, once per XR pass (once outside XR), and
@@ -184,7 +162,7 @@ namespace UnityEngine.Rendering.Universal
         public static List<RenderedView> RenderCamera(Camera camera)
         {
             var rendered = new List<RenderedView>();
-            UniversalRenderPipelineAsset pipeline = asset;
+            var pipeline = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
             var additional = camera != null ? camera.GetComponent<UniversalAdditionalCameraData>() : null;
             if (pipeline == null || camera == null || !camera.isActiveAndEnabled
                 || (additional != null && additional.renderType == CameraRenderType.Overlay))
@@ -198,9 +176,7 @@ namespace UnityEngine.Rendering.Universal
             {
                 var renderingData = new RenderingData { cameraData = CameraDataFor(camera, xr, pipeline.renderScale) };
                 renderer.Render(default, ref renderingData);
-                var passes = new ScriptableRenderPass[renderer.activeRenderPassQueue.Count];
-                for (int i = 0; i < passes.Length; i++) passes[i] = renderer.activeRenderPassQueue[i];
-                rendered.Add(new RenderedView(camera, xr, renderingData.cameraData.cameraTargetDescriptor, passes));
+                rendered.Add(new RenderedView(xr, renderer.activeRenderPassQueue.ToArray()));
             }
 
             return rendered;

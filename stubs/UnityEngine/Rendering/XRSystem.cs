@@ -6,21 +6,17 @@ using UnityEngine.XR;
 
 namespace UnityEngine.Experimental.Rendering
 {
-    /// <summary>One eye's view: what it sees and where it draws on the pass's target.</summary>
+    /// <summary>One eye's view: what it sees.</summary>
     public readonly struct XRView
     {
-        public XRView(Matrix4x4 projMatrix, Matrix4x4 viewMatrix, Rect viewport, int textureArraySlice)
+        public XRView(Matrix4x4 projMatrix, Matrix4x4 viewMatrix)
         {
             this.projMatrix = projMatrix;
             this.viewMatrix = viewMatrix;
-            this.viewport = viewport;
-            this.textureArraySlice = textureArraySlice;
         }
 
         public readonly Matrix4x4 projMatrix;
         public readonly Matrix4x4 viewMatrix;
-        public readonly Rect viewport;
-        public readonly int textureArraySlice;
     }
 
     /// <summary>One render pass of a camera: no views outside XR, one per eye in XR.</summary>
@@ -37,12 +33,10 @@ namespace UnityEngine.Experimental.Rendering
         public bool enabled => m_Views.Count > 0;
         public bool singlePassEnabled => m_Views.Count > 1;
         public int multipassId { get; }
-        public int viewCount => m_Views.Count;
         public RenderTextureDescriptor renderTargetDesc { get; }
 
         public Matrix4x4 GetProjMatrix(int viewIndex = 0) => m_Views[viewIndex].projMatrix;
         public Matrix4x4 GetViewMatrix(int viewIndex = 0) => m_Views[viewIndex].viewMatrix;
-        public Rect GetViewport(int viewIndex = 0) => m_Views[viewIndex].viewport;
 
         internal void AddView(XRView view) => m_Views.Add(view);
     }
@@ -54,7 +48,6 @@ namespace UnityEngine.Experimental.Rendering
         /// <summary>The pass of a camera that doesn't render in XR.</summary>
         public static XRPass emptyPass { get; } = new XRPass(-1, default);
 
-        /// <summary>Whether an XR display is running.</summary>
         public static bool displayActive => ActiveDisplay() != null;
 
         private static XRDisplaySubsystem ActiveDisplay()
@@ -90,16 +83,13 @@ namespace UnityEngine.Experimental.Rendering
             return passes;
         }
 
-        /// <summary>The eye's view from the display's parameter, with the viewport in the pass target's pixels.</summary>
-        /// <remarks>Reads the parameter's projection exactly once, into a local.</remarks>
+        /// <summary>The eye's view from the display's parameter.</summary>
+        /// <remarks>Reads the parameter's projection exactly once, into a local (a patch rewrites that read).</remarks>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static XRView BuildView(XRDisplaySubsystem.XRRenderPass renderPass, XRDisplaySubsystem.XRRenderParameter renderParameter)
         {
             Matrix4x4 projection = renderParameter.projection;
-            Rect viewport = renderParameter.viewport;
-            float width = renderPass.renderTargetDesc.width, height = renderPass.renderTargetDesc.height;
-            viewport = new Rect(viewport.x * width, viewport.y * height, viewport.width * width, viewport.height * height);
-            return new XRView(projection, renderParameter.view, viewport, renderParameter.textureArraySlice);
+            return new XRView(projection, renderParameter.view);
         }
     }
 }

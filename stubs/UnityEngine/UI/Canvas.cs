@@ -12,7 +12,7 @@ namespace UnityEngine
     }
 
     [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
-    public sealed partial class Canvas : Behaviour
+    public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
@@ -24,13 +24,12 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
         public int sortingLayerID { get; set; }
 
         /// <summary>Clamped to the 16-bit range, as the engine stores it.</summary>
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = Math.Clamp(value, short.MinValue, short.MaxValue); }
 
-        /// <summary>UI units to screen pixels for a screen-space canvas; a CanvasScaler sets it.</summary>
+        /// <summary>UI units to screen pixels for a screen-space canvas.</summary>
         public float scaleFactor { get => m_ScaleFactor; set { if (value > 0f) m_ScaleFactor = value; } }
 
         /// <summary>The nearest canvas on an ancestor, or null.</summary>
@@ -137,7 +136,6 @@ namespace UnityEngine
             set => Array.Resize(ref m_Materials, Math.Max(0, value));
         }
 
-        public Material GetMaterial() => GetMaterial(0);
         public Material GetMaterial(int index) => index >= 0 && index < m_Materials.Length ? m_Materials[index] : null;
 
         public void SetMaterial(Material material, int index)
@@ -147,16 +145,9 @@ namespace UnityEngine
             m_Materials[index] = material;
         }
 
-        public void SetMaterial(Material material, Texture texture)
-        {
-            SetMaterial(material, 0);
-            SetTexture(texture);
-        }
-
         public Texture texture { get; private set; }
         public void SetTexture(Texture texture) => this.texture = texture;
 
-        public bool cull { get; set; }
         public bool hasRectClipping { get; private set; }
 
         /// <summary>The clip rectangle in the root canvas's space while hasRectClipping is on.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Unity UI's (com.unity.ugui) graphics: Graphic, MaskableGraphic, Image, RawImage and Text. A graphic
+// Stand-in for Unity UI's (com.unity.ugui) graphics: Graphic, MaskableGraphic and Image. A graphic
 // holds its colour and material; marked dirty, it is rebuilt before the canvases render, which hands its
 // materialForRendering (the material through the masks' modifiers), its texture and its rectangle clip to its
 // CanvasRenderer. There is no mesh.
@@ -12,11 +12,9 @@ namespace UnityEngine.UI
     {
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_RaycastTarget = true;
         private CanvasRenderer m_CanvasRenderer;
 
-        public static Material defaultGraphicMaterial => Canvas.GetDefaultCanvasMaterial();
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material defaultMaterial => Canvas.GetDefaultCanvasMaterial();
 
         public virtual Color color
         {
@@ -28,8 +26,6 @@ namespace UnityEngine.UI
                 SetVerticesDirty();
             }
         }
-
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
 
         /// <summary>Its own material, or the default one while it has none.</summary>
         public virtual Material material
@@ -184,45 +180,5 @@ namespace UnityEngine.UI
         }
 
         public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : base.mainTexture;
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        [SerializeField] private Texture m_Texture;
-        [SerializeField] private Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
-
-        public Texture texture
-        {
-            get => m_Texture;
-            set
-            {
-                if (m_Texture == value) return;
-                m_Texture = value;
-                SetMaterialDirty();
-            }
-        }
-
-        public Rect uvRect { get => m_UVRect; set { m_UVRect = value; SetVerticesDirty(); } }
-
-        public override Texture mainTexture => m_Texture != null ? m_Texture : base.mainTexture;
-    }
-
-    public class Text : MaskableGraphic
-    {
-        [SerializeField] protected string m_Text = string.Empty;
-
-        public virtual string text
-        {
-            get => m_Text;
-            set
-            {
-                value ??= string.Empty;
-                if (m_Text == value) return;
-                m_Text = value;
-                SetVerticesDirty();
-            }
-        }
-
-        public int fontSize { get; set; } = 14;
     }
 }

@@ -12,36 +12,24 @@ namespace UnityEngine.Localization.Tables
 {
     public class StringTableEntry
     {
-        internal StringTableEntry(string key, string value)
-        {
-            Key = key;
-            Value = value;
-        }
+        internal StringTableEntry(string value) => Value = value;
 
-        public string Key { get; }
         public string Value { get; set; }
-        public string LocalizedValue => Value;
-        public string GetLocalizedString() => Value;
     }
 
     public class StringTable
     {
         private readonly Dictionary<string, StringTableEntry> m_Entries = new Dictionary<string, StringTableEntry>();
 
-        internal StringTable(string tableCollectionName) => TableCollectionName = tableCollectionName;
-
-        public string TableCollectionName { get; }
-
         /// <summary>Adds the entry, or sets the text of the one already under that key.</summary>
         public StringTableEntry AddEntry(string key, string localized)
         {
             if (m_Entries.TryGetValue(key, out StringTableEntry entry)) entry.Value = localized;
-            else m_Entries[key] = entry = new StringTableEntry(key, localized);
+            else m_Entries[key] = entry = new StringTableEntry(localized);
             return entry;
         }
 
         public StringTableEntry GetEntry(string key) => key != null && m_Entries.TryGetValue(key, out StringTableEntry entry) ? entry : null;
-        public bool RemoveEntry(string key) => m_Entries.Remove(key);
     }
 }
 
@@ -55,7 +43,7 @@ namespace UnityEngine.Localization.Settings
         public StringTable GetTable(string tableReference)
         {
             if (!m_Tables.TryGetValue(tableReference ?? string.Empty, out StringTable table))
-                m_Tables[tableReference ?? string.Empty] = table = new StringTable(tableReference);
+                m_Tables[tableReference ?? string.Empty] = table = new StringTable();
             return table;
         }
 
@@ -77,14 +65,6 @@ namespace UnityEngine.Localization
     [Serializable]
     public class LocalizedString
     {
-        public LocalizedString() { }
-
-        public LocalizedString(string tableReference, string tableEntryReference)
-        {
-            TableReference = tableReference;
-            TableEntryReference = tableEntryReference;
-        }
-
         public string TableReference { get; set; }
         public string TableEntryReference { get; set; }
         public bool IsEmpty => string.IsNullOrEmpty(TableReference) || string.IsNullOrEmpty(TableEntryReference);

@@ -1,42 +1,12 @@
-// Stand-in for Unity UI's (com.unity.ugui) controls: Selectable (interactable, also through the canvas groups above
-// it), Button (onClick) and Slider (limits, whole numbers, a clamped value and onValueChanged).
+// Stand-in for Unity UI's (com.unity.ugui) controls: Selectable, and Slider (limits, whole numbers, a clamped value
+// and onValueChanged).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Selectable : UIBehaviour
-    {
-        [SerializeField] private bool m_Interactable = true;
-
-        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-
-        /// <summary>Interactable, and no enabled canvas group above it (up to one that ignores its parents) says
-        /// otherwise.</summary>
-        public virtual bool IsInteractable()
-        {
-            if (!m_Interactable) return false;
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                CanvasGroup group = t.GetComponent<CanvasGroup>();
-                if (group == null || !group.enabled) continue;
-                if (!group.interactable) return false;
-                if (group.ignoreParentGroups) break;
-            }
-            return true;
-        }
-    }
-
-    public class Button : Selectable
-    {
-        [Serializable]
-        public class ButtonClickedEvent : UnityEvent { }
-
-        [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
-    }
+    public class Selectable : UIBehaviour { }
 
     public class Slider : Selectable
     {
@@ -84,12 +54,6 @@ namespace UnityEngine.UI
         }
 
         public virtual float value { get => ClampValue(m_Value); set => Set(value); }
-
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-        }
 
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 

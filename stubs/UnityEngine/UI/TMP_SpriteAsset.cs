@@ -35,32 +35,23 @@ namespace UnityEngine.TextCore
             this.height = height;
         }
 
-        public GlyphRect(Rect rect) : this((int)rect.x, (int)rect.y, (int)rect.width, (int)rect.height) { }
-
         public int x { get; set; }
         public int y { get; set; }
         public int width { get; set; }
         public int height { get; set; }
     }
 
+    /// <summary>A glyph's size and placement in its atlas; only its metrics and scale are kept.</summary>
     public class Glyph
     {
-        public Glyph() { }
-
         public Glyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex)
         {
-            this.index = index;
             this.metrics = metrics;
-            this.glyphRect = glyphRect;
             this.scale = scale;
-            this.atlasIndex = atlasIndex;
         }
 
-        public uint index { get; set; }
         public GlyphMetrics metrics { get; set; }
-        public GlyphRect glyphRect { get; set; }
         public float scale { get; set; } = 1f;
-        public int atlasIndex { get; set; }
     }
 }
 
@@ -68,15 +59,12 @@ namespace TMPro
 {
     public abstract class TMP_Asset : ScriptableObject
     {
+        // Read by name through reflection, as in the package.
         [SerializeField] private string m_Version;
 
-        /// <summary>Hash of the asset's name, as sprite tags and OnSpriteAssetRequest use it.</summary>
-        public int hashCode;
         public Material material;
 
-        public string version { get => m_Version; internal set => m_Version = value; }
-        public int instanceID => GetInstanceID();
-
+        /// <summary>Hash of an asset's name, as sprite tags and OnSpriteAssetRequest use it.</summary>
         internal static int NameHash(string name)
         {
             int hash = 0;
@@ -87,87 +75,42 @@ namespace TMPro
 
     public class TMP_FontAsset : TMP_Asset { }
 
-    public class TMP_TextElement
-    {
-        public TMP_TextElementType elementType { get; protected set; }
-        public uint unicode { get; set; }
-        public TMP_Asset textAsset { get; set; }
-        public Glyph glyph { get; set; }
-        public uint glyphIndex { get; set; }
-        public float scale { get; set; } = 1f;
-    }
-
     public class TMP_SpriteGlyph : Glyph
     {
-        public Sprite sprite;
-
-        public TMP_SpriteGlyph() { }
-
         public TMP_SpriteGlyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex, Sprite sprite)
-            : base(index, metrics, glyphRect, scale, atlasIndex) => this.sprite = sprite;
+            : base(index, metrics, glyphRect, scale, atlasIndex) { }
     }
 
-    public class TMP_SpriteCharacter : TMP_TextElement
+    public class TMP_SpriteCharacter
     {
-        public TMP_SpriteCharacter() => elementType = TMP_TextElementType.Sprite;
+        public TMP_SpriteCharacter(uint unicode, TMP_SpriteAsset spriteAsset, TMP_SpriteGlyph glyph) => this.unicode = unicode;
 
-        public TMP_SpriteCharacter(uint unicode, TMP_SpriteAsset spriteAsset, TMP_SpriteGlyph glyph) : this()
-        {
-            this.unicode = unicode;
-            textAsset = spriteAsset;
-            this.glyph = glyph;
-            glyphIndex = glyph != null ? glyph.index : 0;
-        }
-
+        public uint unicode { get; set; }
         public string name { get; set; }
     }
 
-    /// <summary>A sprite sheet with a glyph per sprite and a named sprite character per glyph. Lookups by name and
-    /// unicode are built on first use and again by UpdateLookupTables, so tables written directly need that call.
-    /// </summary>
+    /// <summary>A sprite sheet with a glyph per sprite and a named sprite character per glyph. The lookup by name is
+    /// built on first use and again by UpdateLookupTables, so tables written directly need that call.</summary>
     public class TMP_SpriteAsset : TMP_Asset
     {
         public Texture spriteSheet;
         public List<TMP_SpriteAsset> fallbackSpriteAssets;
 
+        // Read by name through reflection, as in the package.
         [SerializeField] private List<TMP_SpriteGlyph> m_GlyphTable = new List<TMP_SpriteGlyph>();
         [SerializeField] private List<TMP_SpriteCharacter> m_SpriteCharacterTable = new List<TMP_SpriteCharacter>();
         private Dictionary<string, int> m_NameLookup;
-        private Dictionary<uint, int> m_UnicodeLookup;
-        private Dictionary<uint, TMP_SpriteGlyph> m_GlyphIndexLookup;
 
         public List<TMP_SpriteGlyph> spriteGlyphTable { get => m_GlyphTable; internal set => m_GlyphTable = value; }
         public List<TMP_SpriteCharacter> spriteCharacterTable { get => m_SpriteCharacterTable; internal set => m_SpriteCharacterTable = value; }
 
-        public Dictionary<uint, TMP_SpriteGlyph> spriteGlyphLookupTable
-        {
-            get
-            {
-                if (m_GlyphIndexLookup == null) UpdateLookupTables();
-                return m_GlyphIndexLookup;
-            }
-        }
-
-        /// <summary>Rebuilds the lookups from the tables; each character gets the glyph its glyphIndex names, and the
-        /// first character of a name or unicode wins.</summary>
+        /// <summary>Rebuilds the lookup from the table; the first character of a name wins.</summary>
         public void UpdateLookupTables()
         {
-            hashCode = NameHash(name);
-            m_GlyphIndexLookup = new Dictionary<uint, TMP_SpriteGlyph>();
-            foreach (TMP_SpriteGlyph glyph in m_GlyphTable ?? new List<TMP_SpriteGlyph>())
-                if (glyph != null) m_GlyphIndexLookup.TryAdd(glyph.index, glyph);
             m_NameLookup = new Dictionary<string, int>();
-            m_UnicodeLookup = new Dictionary<uint, int>();
             List<TMP_SpriteCharacter> characters = m_SpriteCharacterTable ?? new List<TMP_SpriteCharacter>();
             for (int i = 0; i < characters.Count; i++)
-            {
-                TMP_SpriteCharacter character = characters[i];
-                if (character == null) continue;
-                if (m_GlyphIndexLookup.TryGetValue(character.glyphIndex, out TMP_SpriteGlyph glyph)) character.glyph = glyph;
-                character.textAsset = this;
-                if (character.name != null) m_NameLookup.TryAdd(character.name, i);
-                m_UnicodeLookup.TryAdd(character.unicode, i);
-            }
+                if (characters[i]?.name != null) m_NameLookup.TryAdd(characters[i].name, i);
         }
 
         /// <summary>The index in the sprite character table of the sprite of that name, or -1.</summary>
@@ -176,13 +119,6 @@ namespace TMPro
             if (m_NameLookup == null) UpdateLookupTables();
             return name != null && m_NameLookup.TryGetValue(name, out int index) ? index : -1;
         }
-
-        public int GetSpriteIndexFromUnicode(uint unicode)
-        {
-            if (m_UnicodeLookup == null) UpdateLookupTables();
-            return m_UnicodeLookup.TryGetValue(unicode, out int index) ? index : -1;
-        }
-
         /// <summary>The asset holding a sprite of that name: this one, else (if asked) its fallbacks, depth first.
         /// </summary>
         public static TMP_SpriteAsset SearchForSpriteByName(TMP_SpriteAsset spriteAsset, string name, bool includeFallbacks, out int spriteIndex)

@@ -10,31 +10,18 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TMP_TextElementType { Character, Sprite }
-
     public struct TMP_CharacterInfo
     {
         public char character;
-        /// <summary>Where the character (or its sprite tag) starts in the text.</summary>
-        public int index;
-        public int lineNumber;
-        public TMP_TextElementType elementType;
-        public TMP_TextElement textElement;
+        /// <summary>The sprite's asset, for a sprite; null for a character.</summary>
         public TMP_SpriteAsset spriteAsset;
-        /// <summary>The sprite's index in its asset's sprite character table.</summary>
-        public int spriteIndex;
     }
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
         public int characterCount;
-        public int spriteCount;
         public int lineCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
-
-        public TMP_TextInfo() { }
-        public TMP_TextInfo(TMP_Text textComponent) => this.textComponent = textComponent;
 
         internal void Add(TMP_CharacterInfo info)
         {
@@ -119,7 +106,7 @@ namespace TMPro
             }
         }
 
-        public TMP_TextInfo textInfo => m_textInfo ??= new TMP_TextInfo(this);
+        public TMP_TextInfo textInfo => m_textInfo ??= new TMP_TextInfo();
 
         /// <summary>The bounds of what the last parse drew, in the rect's local space; empty when it drew nothing.</summary>
         public Bounds textBounds => m_TextBounds;
@@ -135,7 +122,7 @@ namespace TMPro
         private void GenerateTextInfo()
         {
             TMP_TextInfo info = textInfo;
-            info.characterCount = info.spriteCount = 0;
+            info.characterCount = 0;
             string s = m_text ?? string.Empty;
             float lineWidth = 0f, width = 0f;
             int line = 0;
@@ -146,7 +133,7 @@ namespace TMPro
                 if (close > i)
                 {
                     string tag = s.Substring(i + 1, close - i - 1);
-                    if (tag.StartsWith("sprite", StringComparison.OrdinalIgnoreCase) && AddSprite(info, tag, i, line))
+                    if (tag.StartsWith("sprite", StringComparison.OrdinalIgnoreCase) && AddSprite(info, tag))
                     {
                         lineWidth += m_fontSize;
                         drawn = true;
@@ -161,7 +148,7 @@ namespace TMPro
                     line++;
                     continue;
                 }
-                info.Add(new TMP_CharacterInfo { character = s[i], index = i, lineNumber = line, spriteIndex = -1 });
+                info.Add(new TMP_CharacterInfo { character = s[i] });
                 lineWidth += m_fontSize * 0.5f;
                 drawn |= !char.IsWhiteSpace(s[i]);
             }
@@ -175,7 +162,7 @@ namespace TMPro
         }
 
         // <sprite=2>, <sprite index=2>, <sprite name="x">, <sprite="Asset" index=2>, <sprite="Asset" name="x">.
-        private bool AddSprite(TMP_TextInfo info, string tag, int index, int line)
+        private bool AddSprite(TMP_TextInfo info, string tag)
         {
             string assetName = null, spriteName = null;
             int spriteIndex = -1;
@@ -207,14 +194,8 @@ namespace TMPro
             info.Add(new TMP_CharacterInfo
             {
                 character = sprite != null && sprite.unicode <= char.MaxValue ? (char)sprite.unicode : '\0',
-                index = index,
-                lineNumber = line,
-                elementType = TMP_TextElementType.Sprite,
-                textElement = sprite,
                 spriteAsset = asset,
-                spriteIndex = spriteIndex,
             });
-            info.spriteCount++;
             return true;
         }
 
@@ -239,8 +220,5 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text { }
 
     /// <summary>An extra draw of a text (another material, such as its sprites), on a child of the text.</summary>
-    public class TMP_SubMeshUI : MaskableGraphic
-    {
-        public TMP_Text textComponent => transform.parent != null ? transform.parent.GetComponentInParent<TMP_Text>() : null;
-    }
+    public class TMP_SubMeshUI : MaskableGraphic { }
 }

@@ -12,20 +12,13 @@ namespace UnityEngine
         bool running { get; }
         void Start();
         void Stop();
-        void Destroy();
-    }
-
-    public interface ISubsystemDescriptor
-    {
-        string id { get; }
-        ISubsystem Create();
     }
 
     public static class SubsystemManager
     {
         private static readonly List<ISubsystem> s_Subsystems = new List<ISubsystem>();
 
-        /// <summary>Fills the list with every created and not yet destroyed subsystem of the type.</summary>
+        /// <summary>Fills the list with every created subsystem of the type.</summary>
         public static void GetSubsystems<T>(List<T> subsystems) where T : ISubsystem
         {
             if (subsystems == null) throw new ArgumentNullException(nameof(subsystems));
@@ -35,13 +28,12 @@ namespace UnityEngine
         }
 
         internal static void Add(ISubsystem subsystem) => s_Subsystems.Add(subsystem);
-        internal static void Remove(ISubsystem subsystem) => s_Subsystems.Remove(subsystem);
     }
 }
 
 namespace UnityEngine.XR
 {
-    public sealed class XRDisplaySubsystemDescriptor : ISubsystemDescriptor
+    public sealed class XRDisplaySubsystemDescriptor
     {
         /// <summary>Host: describes a display provider, e.g. "OpenXR Display".</summary>
         public XRDisplaySubsystemDescriptor(string id) { this.id = id; }
@@ -55,8 +47,6 @@ namespace UnityEngine.XR
             SubsystemManager.Add(display);
             return display;
         }
-
-        ISubsystem ISubsystemDescriptor.Create() => Create();
     }
 
     public class XRDisplaySubsystem : ISubsystem
@@ -82,12 +72,6 @@ namespace UnityEngine.XR
         public void Start() => running = true;
         public void Stop() => running = false;
 
-        public void Destroy()
-        {
-            running = false;
-            SubsystemManager.Remove(this);
-        }
-
         public bool TryGetDisplayRefreshRate(out float refreshRate)
         {
             refreshRate = running ? this.refreshRate : 0f;
@@ -111,12 +95,10 @@ namespace UnityEngine.XR
             {
                 m_Display = display;
                 renderPassIndex = index;
-                cullingPassIndex = index;
                 renderTargetDesc = new RenderTextureDescriptor(display.eyeTextureWidth, display.eyeTextureHeight);
             }
 
             public int renderPassIndex;
-            public int cullingPassIndex;
             public RenderTextureDescriptor renderTargetDesc;
 
             public int GetRenderParameterCount() => m_Display.singlePassRenderingDisabled ? 1 : 2;
@@ -157,9 +139,7 @@ namespace UnityEngine.XR
         public enum StereoRenderingMode
         {
             MultiPass,
-            SinglePass,
             SinglePassInstanced,
-            SinglePassMultiview,
         }
 
         private static XRDisplaySubsystem Running()
@@ -169,22 +149,7 @@ namespace UnityEngine.XR
             return displays.Find(display => display.running);
         }
 
-        /// <summary>Whether XR runs; setting it starts or stops every display.</summary>
-        public static bool enabled
-        {
-            get => Running() != null;
-            set
-            {
-                var displays = new List<XRDisplaySubsystem>();
-                SubsystemManager.GetSubsystems(displays);
-                foreach (var display in displays)
-                {
-                    if (value) display.Start();
-                    else display.Stop();
-                }
-            }
-        }
-
+        public static bool enabled => Running() != null;
         public static bool isDeviceActive => Running() != null;
         public static string loadedDeviceName => Running()?.subsystemDescriptor.id ?? "";
         public static int eyeTextureWidth => Running()?.eyeTextureWidth ?? 0;
