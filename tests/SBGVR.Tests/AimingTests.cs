@@ -9,6 +9,7 @@ using UnityEngine.XR;
 using Xunit;
 using InputSystem = UnityEngine.InputSystem.InputSystem;
 using Keyboard = UnityEngine.InputSystem.Keyboard;
+using Gamepad = UnityEngine.InputSystem.Gamepad;
 using Key = UnityEngine.InputSystem.Key;
 using Tracking = Uuvr.ModConfiguration.CameraTrackingMode;
 using U = UnityEngine.XR.CommonUsages;
@@ -21,6 +22,7 @@ namespace SBGVR.Tests
         private (InputDevice Left, InputDevice Right) _hands;
         private PlayerInfo _player;
         private Keyboard _keyboard;
+        private Gamepad _pad;
 
         private PlayerInventory Inv => _player.Inventory;
         private static OrbitCameraModule Orbit => CameraModuleController.TryGetOrbitModule(out var o) ? o : null;
@@ -45,11 +47,16 @@ namespace SBGVR.Tests
             _hands = Controllers.Plug();
             Host.StartVr();
             Frames(12, 0.1f);
+            UseControllers();
+            Assert.True(MotionControls.InUse);
+        }
+
+        private void UseControllers()
+        {
             _hands.Right.SetFeatureValue(U.primaryButton, true);
             Frames(1);
             _hands.Right.SetFeatureValue(U.primaryButton, false);
             Frames(1);
-            Assert.True(MotionControls.InUse);
         }
 
         private static FirstPersonCameraModule FirstPerson()
@@ -72,6 +79,7 @@ namespace SBGVR.Tests
             Host.StopVr();
             Controllers.Unplug(_hands);
             if (_keyboard != null) InputSystem.RemoveDevice(_keyboard);
+            if (_pad?.added == true) InputSystem.RemoveDevice(_pad);
             Uuvr.ModConfiguration.Instance.CameraTracking.Value = Tracking.Relative;
             Host.Headset.SetFeatureValue(U.centerEyeRotation, Quaternion.identity);
             Uuvr.VrCamera.VrCameraOffset.RecenterRotation = Quaternion.identity;
@@ -87,6 +95,12 @@ namespace SBGVR.Tests
             Vector3 aim = Inv.GetFreezeBombAimDirection();
             Assert.Equal(30f, Heading(aim), 2);
             Assert.Equal(15f, Tilt(aim), 2);
+            // A box 30 degrees right: only the hand's ray meets it.
+            Vector3 eye = Host.Camera.transform.position;
+            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.position = eye + Quaternion.Euler(0f, 30f, 0f) * Vector3.forward * 10f;
+            Assert.True(Inv.TryGetThunderstormAimPoint(out Vector3 strike));
+            Assert.Equal(30f, Heading(strike - eye), 1);
+            Assert.Equal(strike, Inv.GetFirearmAimPoint(eye, Vector3.forward, 50f, ~0, out _));
             _player.Movement.AlignWithCameraImmediately();
             Assert.Equal(30f, _player.Movement.TargetYaw, 2);
             Assert.Contains("[Info:SBGVR] Controller aiming: aiming with the right controller (\"Oculus Touch Controller\"), using its grip pose.", Host.Lines());
@@ -125,6 +139,7 @@ namespace SBGVR.Tests
                 (() => Inv.IsAimingItem = false, () => Inv.IsAimingItem = true),
                 (() => Settings.ControllerAiming.Value = false, () => Settings.ControllerAiming.Value = true),
                 (() => _hands.Right.SetFeatureValue(U.isTracked, false), () => _hands.Right.SetFeatureValue(U.isTracked, true)),
+                (() => InputSystem.QueueStateEvent(_pad = InputSystem.AddDevice<Gamepad>(), new GamepadState(GamepadButton.A)), () => { InputSystem.RemoveDevice(_pad); UseControllers(); }),
                 (() => InputSystem.QueueStateEvent(_keyboard = InputSystem.AddDevice<Keyboard>(), new KeyboardState(Key.Space)), () => { }),
             };
             foreach (var (off, on) in cases)

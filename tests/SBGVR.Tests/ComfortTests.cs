@@ -28,18 +28,24 @@ namespace SBGVR.Tests
         {
             Host.Start();
             var controller = Controller();
-            controller.AddShake(8f, 1000f);
-            EngineLoop.RunFrame(0.01f);
-            Assert.Equal(8f, controller.ShakeStrength, 2);
+            var general = GameSettings.All.General;
+            general.ScreenshakeFactor = 0.5f;
+            try
+            {
+                controller.AddShake(16f, 1000f);
+                EngineLoop.RunFrame(0.01f);
+                Assert.Equal(8f, controller.ShakeStrength, 2);
 
-            Host.StartVr();
-            EngineLoop.RunFrame(0.01f);
-            Assert.Equal(2f, controller.ShakeStrength, 2);
+                Host.StartVr();
+                EngineLoop.RunFrame(0.01f);
+                Assert.Equal(2f, controller.ShakeStrength, 2);
 
-            Settings.ScreenShake.Value = 0f;
-            Assert.False((bool)AccessTools.Method(typeof(CameraModuleController), "CanShakeAtAll").Invoke(controller, null));
-            EngineLoop.RunFrame(0.01f);
-            Assert.Equal(0f, controller.ShakeStrength);
+                Settings.ScreenShake.Value = 0f;
+                Assert.False((bool)AccessTools.Method(typeof(CameraModuleController), "CanShakeAtAll").Invoke(controller, null));
+                EngineLoop.RunFrame(0.01f);
+                Assert.Equal(0f, controller.ShakeStrength);
+            }
+            finally { general.ScreenshakeFactor = 1f; }
         }
 
         [Fact]

@@ -54,6 +54,7 @@ namespace SBGVR.Tests
 
             Host.Camera.gameObject.AddComponent<CameraModuleController>();
             Host.Camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+            Host.Camera.depth = 1f;
             Host.Display.singlePassRenderingDisabled = true;
             Host.Display.eyeTextureWidth = 2016;
             Host.Display.eyeTextureHeight = 2240;
@@ -69,9 +70,9 @@ namespace SBGVR.Tests
             Assert.Equal(new[]
             {
                 "Cameras (3):",
-                "  'Main Camera' gameplay depth=0 eye=None target=screen clear=Skybox mask=FFFFFFFF URP=Base xr=True stack=0 post=False fov=60",
                 "  'VrUiCaptureCamera' depth=0 eye=None target=texture 1920x1080 clear=Color mask=00000020 URP=none fov=60",
-                "  'VrCamera' uuvr depth=0 eye=Both target=screen clear=Skybox mask=FFFFFFFF URP=none fov=60",
+                "  'Main Camera' gameplay depth=1 eye=None target=screen clear=Skybox mask=FFFFFFFF URP=Base xr=True stack=0 post=False fov=60",
+                "  'VrCamera' uuvr depth=1 eye=Both target=screen clear=Skybox mask=FFFFFFFF URP=none fov=60",
             }, lines.Skip(2));
             Assert.Empty(Seconds(4f));
         });
@@ -134,6 +135,7 @@ namespace SBGVR.Tests
 
             Host.StartVr();
             Assert.Equal(new[] { "Frame rate: 90 fps average, slowest frame 11.1 ms, headset 120 Hz" }, Seconds(15f).Where(l => l.StartsWith("Frame rate")));
+            Assert.Equal(new[] { "Frame rate: 89.6 fps average, slowest frame 50 ms, headset 120 Hz" }, Seconds(10f, () => EngineLoop.RunFrame(0.05f)).Where(l => l.StartsWith("Frame rate")));
 
             Settings.PerformanceLogInterval.Value = 0f;
             Assert.DoesNotContain(Seconds(25f), l => l.StartsWith("Frame rate"));
@@ -173,8 +175,11 @@ namespace SBGVR.Tests
                 name.Name != "0Harmony" && File.Exists(Path.Combine(_dir, name.Name + ".dll")) ? LoadFromAssemblyPath(Path.Combine(_dir, name.Name + ".dll")) : null;
         }
 
+        private static bool NoOpenXr() => throw new InvalidOperationException("no OpenXR runtime");
+
+        // A second start, in its own load context: diagnostics off, and the OpenXR profiles failing.
         [Fact]
-        public void DiagnosticsOffWritesNoLinesAndAddsNoComponent()
+        public void DiagnosticsOffWritesNoLinesAndAFailedOpenXrStillStartsMotionControls()
         {
             Host.Start();
             string root = Host.Root + "-off";
@@ -185,12 +190,20 @@ namespace SBGVR.Tests
             Assembly Load(string name) => context.LoadFromAssemblyName(new AssemblyName(name));
             Type Of(string assembly, string type) => Load(assembly).GetType(type, true);
             Of("BepInEx", "BepInEx.Paths").GetProperty("GameRootPath").SetValue(null, root);
-            Of("BepInEx", "BepInEx.Bootstrap.Chainloader").GetMethod("LoadPlugins").Invoke(null, new object[] { new[] { Load("Uuvr"), Load("SBGVR") } });
+            var harmony = new Harmony("sbgvr.tests.openxr");
+            harmony.Patch(Of("UnityEngine", "UnityEngine.XR.OpenXR.Features.Interactions.ControllerProfiles").GetMethod("Enable"), new HarmonyMethod(typeof(DiagnosticsTests), nameof(NoOpenXr)));
+            try
+            {
+                Of("BepInEx", "BepInEx.Bootstrap.Chainloader").GetMethod("LoadPlugins").Invoke(null, new object[] { new[] { Load("Uuvr"), Load("SBGVR") } });
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
             Of("UnityEngine", "UnityEngine.EngineLoop").GetMethod("RunFrames").Invoke(null, new object[] { 300, 1f / 90f });
             string[] log = File.ReadAllLines(Path.Combine(root, "BepInEx", "LogOutput.log"));
 
             Assert.Contains("[Info:SBGVR] SBGVR 1.5.0 loaded.", log);
             Assert.Contains("[Info:SBGVR] [ok] First person toggle", log);
+            Assert.Contains(log, l => l.StartsWith("[Error:SBGVR] [FAILED] OpenXR controller profiles: no OpenXR runtime."));
+            Assert.Contains("[Info:SBGVR] [ok] Motion controls", log);
             Assert.DoesNotContain(log, l => l.Contains("[diag]") || l.Contains("Diagnostics"));
         }
     }

@@ -215,6 +215,28 @@ namespace SBGVR.Tests
         }
 
         [Fact]
+        public void WalkingTakesTheModulesYawWhileTheWeaponCameraSteers()
+        {
+            var hands = Controllers.Plug();
+            try
+            {
+                Play();
+                _player.NetworkedEquippedItem = ItemType.DuelingPistol;
+                FirstPerson();
+                hands.Right.SetFeatureValue(U.primaryButton, true);
+                Frames(1);
+                hands.Right.SetFeatureValue(U.primaryButton, false);
+                Host.Headset.SetFeatureValue(U.centerEyeRotation, Quaternion.Euler(0f, 60f, 0f));
+                hands.Right.SetFeatureValue(U.deviceRotation, Quaternion.Euler(0f, 20f, 0f));
+                _player.Inventory.IsAimingItem = true;
+                Frames(30);
+                Assert.True(SBGVR.Controls.WeaponMotionCamera.SteersFirstPerson);
+                Assert.Equal(Fp.Yaw, _player.Movement.TargetYaw, 3);
+            }
+            finally { Controllers.Unplug(hands); }
+        }
+
+        [Fact]
         public void RailgunScopeKeepsTheFirstPersonYawAndDropsItsZoomWhenPutAway()
         {
             Play();

@@ -88,6 +88,8 @@ public class MarkerTests
         var manager = Ui<WorldspaceIconManager>(hud, "Icons");
         var target = Eye + new Vector3(6f, 0f, 8f);
         WorldspaceIconUi icon = Icon(manager, target);
+        var ui = Uuvr.ModConfiguration.Instance;
+        (ui.VrUiScale.Value, ui.VrUiPosition.Value) = (1.5f, new Vector3(0f, 0f, -2f));
         Host.StartVr();
         try
         {
@@ -95,8 +97,8 @@ public class MarkerTests
             Assert.True(InWorld(icon));
             Assert.True(Vector3.Distance(target, anchor.position) < 1e-4f);
             Assert.True(Vector3.Angle(anchor.forward, target - Eye) < 0.1f);
-            // 2 (canvas scale) x 1.8 m / 1920 px x 2 (MarkerScale) x 10 m
-            Assert.Equal(0.0375f, anchor.localScale.x, 5);
+            // 2 (canvas scale) x 1.8 m x 1.5 (VrUiScale) / 1920 px / 2 m (|VrUiPosition.z|) x 2 (MarkerScale) x 10 m
+            Assert.Equal(0.028125f, anchor.localScale.x, 5);
             Assert.Equal((int)CompareFunction.Always, Drawn(icon).GetInt("unity_GUIZTestMode"));
             Assert.Equal(4990, Drawn(icon).renderQueue);
 
@@ -105,7 +107,11 @@ public class MarkerTests
             Assert.Same(manager.transform, icon.transform.parent);
             Assert.Same(Canvas.GetDefaultCanvasMaterial(), Drawn(icon));
         }
-        finally { Host.StopVr(); }
+        finally
+        {
+            Host.StopVr();
+            (ui.VrUiScale.Value, ui.VrUiPosition.Value) = (1f, Vector3.forward);
+        }
     }
 
     [Fact]
@@ -118,6 +124,10 @@ public class MarkerTests
         WorldspaceIconUi teammate = manager.AddTeammateIcon(mate), other = Icon(manager, default, mate.transform);
         var tag = Ui<NameTagUi>(hud, "Tag");
         tag.Initialize(null, mate, "Mate");
+        // A tag near the player that doesn't name them.
+        var sign = Ui<NameTagUi>(hud, "Sign");
+        sign.Initialize(mate.transform, mate, "Sign");
+        HarmonyLib.AccessTools.Field(typeof(NameTagUi), "nameTagIsPlayer").SetValue(sign, false);
         var reticle = Ui<TargetReticleUi>(hud, "Reticle");
         var thing = new GameObject("Thing").transform;
         thing.position = new Vector3(1f, 1f, 5f);
@@ -127,7 +137,7 @@ public class MarkerTests
         try
         {
             Assert.All(parts.Concat(new Component[] { teammate, other, tag }), c => Assert.True(InWorld(c), c.name));
-            Assert.Equal(new[] { mate, null, mate }, new Component[] { teammate, other, tag }.Select(c => Marker(c).Owner));
+            Assert.Equal(new[] { mate, null, mate, null }, new Component[] { teammate, other, tag, sign }.Select(c => Marker(c).Owner));
             Assert.Equal(new Vector3(0f, 2.2f, 10f), Marker(teammate).Position);
             Assert.All(parts, c => Assert.Equal(thing.position, Marker(c).Position));
 
@@ -186,7 +196,7 @@ public class MarkerTests
             Assert.Equal(4990, Drawn(lockOn.Container).renderQueue);
             Assert.Same(Canvas.GetDefaultCanvasMaterial(), Drawn(airhorn));
 
-            lockOn.SetTarget(null);
+            player.GetComponentInChildren<LockOnTarget>().enabled = false; // still its target, no longer visible
             airhorn.SetTarget(null, Vector3.zero);
             timer.Initialize(null);
             popup.Initialize(null, Vector3.zero, 10f);

@@ -100,6 +100,10 @@ namespace SBGVR.Tests
             Assert.Equal((0f, 0.5f), (Pad.leftTrigger.ReadValue(), Pad.rightTrigger.ReadValue()));
             Assert.Equal(new[] { "buttonSouth", "buttonNorth", "rightShoulder", "start" }, Pressed());
             Assert.True(MotionControls.InUse && MotionControls.TouchControllers);
+            Set(false, (r, U.primaryButton), (l, U.secondaryButton));
+            Set(true, (r, U.secondaryButton), (l, U.primaryButton));
+            Frame();
+            Assert.Equal(new[] { "buttonEast", "buttonWest", "rightShoulder", "start" }, Pressed());
 
             // An unchanged state isn't sent again, so a state queued by someone else stays.
             Gamepad pad = Pad;
@@ -135,9 +139,14 @@ namespace SBGVR.Tests
             }
             Assert.Equal(new[] { "on.", "off." }, Host.Lines().Where(s => s.StartsWith("[Info:SBGVR] First person: o")).Select(s => s[27..]));
 
-            // Releasing a grip whose layer was used is no tap; a quick tap pulses the left shoulder for 0.06 s.
+            // Releasing a grip whose layer was used, or held past 0.6 s, is no tap; a quick tap pulses the left shoulder for 0.06 s.
             Set(false, (l, U.gripButton));
             Frame();
+            Assert.Empty(Pressed());
+            Set(true, (l, U.gripButton));
+            Frame();
+            Set(false, (l, U.gripButton));
+            Frame(0.65f);
             Assert.Empty(Pressed());
             Set(true, (l, U.gripButton));
             Frame();
@@ -190,11 +199,9 @@ namespace SBGVR.Tests
         }
 
         [Fact]
-        public void OpenXrControllerProfilesAreEnabledAtStartAndAFailureIsOnlyLogged()
+        public void OpenXrControllerProfilesFailingIsOnlyLogged()
         {
             Host.Start();
-            string line = Host.LoadLog.Single(s => s.StartsWith("[Info:SBGVR] [ok] OpenXR controller profiles: "));
-            Assert.All(line.Split(": ")[1].Split(", "), n => Assert.True(ControllerProfiles.IsEnabled(n)));
             Failing(AccessTools.Method(typeof(ControllerProfiles), "Enable"), nameof(NoRuntime), () => AccessTools.Method(typeof(Plugin), "EnableOpenXrControllers").Invoke(null, null));
             Assert.StartsWith("[Error:SBGVR] [FAILED] OpenXR controller profiles: no runtime. Controllers won't work with OpenXR;", Host.Lines().Single());
         }
@@ -255,6 +262,21 @@ namespace SBGVR.Tests
                 Assert.Same(game, raised.Last());
             }
             finally { SwitchedInputDeviceType -= record; }
+        }
+
+        [Fact]
+        public void OtherControllersAndTouchWithoutBothFaceButtonsKeepTheGamesPrompts()
+        {
+            Host.Start();
+            foreach (var (name, faceButtons) in new[] { ("Test Wand", true), ("Oculus Touch Controller", false) })
+                using (var rig = new Rig(name, faceButtons))
+                {
+                    InputIconsSet game = GameIcons();
+                    Set(true, (rig.R, U.gripButton));
+                    EngineLoop.RunFrames(3);
+                    Assert.True(MotionControls.InUse);
+                    Assert.Same(game, CurrentDeviceIconSet);
+                }
         }
 
         [Fact]

@@ -107,7 +107,8 @@ namespace SBGVR.Tests
         public void AmbientOcclusionOffInVrAddsNoPassAndClearsTheKeyword() => WithFeature<HTraceAORendererFeature>(feature =>
         {
             Settings.AmbientOcclusion.Value = false;
-            UniversalRenderPipeline.RenderCamera(Host.Camera);
+            var passes = UniversalRenderPipeline.RenderCamera(Host.Camera).Single().passes;
+            Assert.Contains(feature.pass, passes);
             Assert.True(Shader.IsKeywordEnabled(Keyword));
 
             StartMultiPassVr();

@@ -5,6 +5,7 @@ using Mirror;
 using SBGVR.Hud;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.XR;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -64,9 +65,9 @@ namespace SBGVR.Tests
 
         private static Vector3 Ahead(float metres) => Eye + Vector3.forward * metres;
 
-        private sealed class ShowOnLayout(Transform reticle) : IPostPostLateBUpdateCallback
+        private sealed class OnLayout(Action act) : IPostPostLateBUpdateCallback
         {
-            public void OnPostPostLateBUpdate() => reticle.gameObject.SetActive(true);
+            public void OnPostPostLateBUpdate() => act();
         }
 
         private static bool Refuse() => throw new InvalidOperationException("refused");
@@ -81,12 +82,21 @@ namespace SBGVR.Tests
             Settings.AimLine.Value = true;
             Wall(10f);
             // Registered after the plugin's, so it runs before it, as the game's HUD callbacks do.
-            var layout = new ShowOnLayout(R("freezeBombReticle"));
+            Transform shown = R("freezeBombReticle");
+            var layout = new OnLayout(() => shown.gameObject.SetActive(true));
             BUpdate.RegisterCallback(layout, BUpdateLoopType.PostPostLateBUpdate);
-            try { Frame(false); }
+            try
+            {
+                Frame(false);
+                Near(Ahead(10f), shown.position);
+                Assert.True(Line.enabled);
+                Assert.Equal(0.0018f * 10f, Line.endWidth, 6);
+                shown = R("flashCameraReticle");
+                Frame(false);
+                Near(Ahead(10f), shown.position);
+                Assert.False(Line.enabled);
+            }
             finally { BUpdate.DeregisterCallback(layout, BUpdateLoopType.PostPostLateBUpdate); }
-            Near(Ahead(10f), R("freezeBombReticle").position);
-            Assert.True(Line.enabled);
         }
 
         [Fact]
@@ -161,6 +171,10 @@ namespace SBGVR.Tests
             Frame();
             Frame();
             Near(Ahead(80f), R("elephantGunReticle").position);
+            Wall(1.5f);
+            Frame(false);
+            Frame();
+            Near(Ahead(2f), R("elephantGunReticle").position);
             Assert.Single(Host.Lines(), l => l == "[Info:SBGVR] [diag] Gun crosshairs: the ElephantGun aims up to 80 m, layers 0xFFFFFFFB.");
         }
 
@@ -172,16 +186,43 @@ namespace SBGVR.Tests
             GameManager.LayerSettings = new LayerSettings { RocketHittablesMask = ~(1 << 2 | 1 << 8) };
             try
             {
-                Wall(20f, 8);
+                var wall = Wall(20f, 8);
                 Frame();
                 Near(Ahead(100f), R("rocketLauncherReticle").position);
+                // Turned, the plane through the muzzle meets the camera ray 2 m ahead: the near wall is behind it.
                 _player.transform.rotation = Quaternion.Euler(0f, 60f, 0f);
+                Wall(1.5f);
                 Frame(false);
                 Frame();
                 Near(Ahead(20f), R("rocketLauncherReticle").position);
+                wall.layer = 2;
+                Frame(false);
+                Frame();
+                Near(Ahead(100f), R("rocketLauncherReticle").position);
             }
             finally { GameManager.LayerSettings = layers; }
             Assert.Contains("[Info:SBGVR] [diag] Gun crosshairs: the RocketLauncher aims up to 100 m, layers 0xFFFFFEFB (0xFFFFFFFB after turning).", Host.Lines());
+        }
+
+        [Fact]
+        public void ReticleSitsAlongTheDominantControllersRay()
+        {
+            Hold(ItemType.FreezeBomb);
+            var hands = Controllers.Plug();
+            try
+            {
+                new GameObject("Input").AddComponent<InputManager>();
+                Wall(10f);
+                EngineLoop.RunFrames(12, 0.1f);
+                hands.Right.SetFeatureValue(CommonUsages.primaryButton, true);
+                Frame(false);
+                hands.Right.SetFeatureValue(CommonUsages.primaryButton, false);
+                hands.Right.SetFeatureValue(CommonUsages.deviceRotation, Quaternion.Euler(0f, 30f, 0f));
+                Frame(false);
+                Frame();
+                Near(Eye + new Vector3(10f * Mathf.Tan(Mathf.PI / 6f), 0f, 10f), R("freezeBombReticle").position);
+            }
+            finally { Controllers.Unplug(hands); }
         }
 
         [Fact]
@@ -227,6 +268,8 @@ namespace SBGVR.Tests
             Object.DestroyImmediate(_player.RightHandEquipmentSwitcher.gameObject);
             Frame();
             Near(Vector3.up, Line.GetPosition(0));
+            Frame(false);
+            Assert.False(Line.enabled);
         }
 
         [Fact]
@@ -238,6 +281,7 @@ namespace SBGVR.Tests
                 (() => Settings.AimLine.Value = false, true),
                 (() => Settings.WorldSpaceReticles.Value = false, false),
                 (() => _player.NetworkedEquippedItem = ItemType.Thunderstorm, true),
+                (() => _player.NetworkedEquippedItem = ItemType.Railgun, true),
                 (Host.StopVr, false),
             };
             foreach (var (off, inWorld) in cases)

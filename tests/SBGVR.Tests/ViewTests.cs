@@ -122,13 +122,17 @@ namespace SBGVR.Tests
                 Assert.Equal(8, renderer.sharedMaterial.GetInt("unity_GUIZTestMode"));
                 Assert.True(Uuvr.VrCamera.VrCamera.LookWhereGameCameraLooks);
 
-                inventory.IsAimingItem = false;
-                EngineLoop.RunFrames(2);
-                Assert.Equal(1f, RailgunScopeZoom.Factor);
-                Assert.Equal(eye.projection, XRSystem.BuildView(pass, eye).projMatrix);
-                Assert.Equal(1f, screen.localPosition.z);
-                Assert.Same(material, renderer.sharedMaterial);
-                Assert.False(Uuvr.VrCamera.VrCamera.LookWhereGameCameraLooks);
+                foreach (var item in new[] { ItemType.Railgun, ItemType.DuelingPistol })
+                {
+                    inventory.GetComponent<PlayerInfo>().NetworkedEquippedItem = item;
+                    inventory.IsAimingItem = item != ItemType.Railgun;
+                    EngineLoop.RunFrames(2);
+                    Assert.Equal(1f, RailgunScopeZoom.Factor);
+                    Assert.Equal(eye.projection, XRSystem.BuildView(pass, eye).projMatrix);
+                    Assert.Equal(1f, screen.localPosition.z);
+                    Assert.Same(material, renderer.sharedMaterial);
+                    Assert.False(Uuvr.VrCamera.VrCamera.LookWhereGameCameraLooks);
+                }
             }
             finally
             {
