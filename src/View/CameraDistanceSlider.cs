@@ -124,8 +124,8 @@ internal sealed class CameraDistanceSlider : MonoBehaviour
 
 	private static void Keep(SliderOption option, Distance distance)
 	{
-		// Re-applied: whatever rewrote the option's name or value is overruled. The game's
-		// label is saved before it is replaced.
+		// Re-applied: whatever rewrote the option's name, value or value text is overruled. The
+		// game's label is saved before it is replaced.
 		var nameLabel = NameLabel(option);
 		if (nameLabel != null && nameLabel.text != Label)
 		{
@@ -141,13 +141,15 @@ internal sealed class CameraDistanceSlider : MonoBehaviour
 			try
 			{
 				option.Slider.SetValueWithoutNotify(wanted);
-				option.SetValueText(PercentText(wanted));
 			}
 			finally
 			{
 				distance.Applying = false;
 			}
 		}
+		// The text is rewritten every time, because a rewrite clamped to the current value still
+		// replaces the text.
+		option.SetValueText(PercentText(wanted));
 	}
 
 	private static void EnterFovMode(SliderOption option, Distance distance)

@@ -99,6 +99,8 @@ public class SettingsMenu : MonoBehaviour
 public class MainMenuBackgroundHandler : MonoBehaviour
 {
     [SerializeField] private CanvasGroup overlayCanvasGroup;
+    /// <summary>The alpha the menu last gave its overlay; each fade starts from it.</summary>
+    private float overlayAlpha;
     private float fadeFrom;
     private float fadeTo;
     private float fadeDuration;
@@ -119,13 +121,13 @@ public class MainMenuBackgroundHandler : MonoBehaviour
     /// <summary>Fades the overlay to <paramref name="alpha"/> over <paramref name="duration"/> seconds (at once for 0).</summary>
     public void FadeOverlay(float alpha, float duration)
     {
-        fadeFrom = overlayCanvasGroup.alpha;
+        fadeFrom = overlayAlpha;
         fadeTo = alpha;
         fadeDuration = duration;
         fadeElapsed = 0f;
         fading = duration > 0f;
         if (!fading)
-            SetOverlayCanvasAlpha(alpha);
+            SetOverlayCanvasAlpha(overlayAlpha = alpha);
     }
 
     private void Update()
@@ -134,7 +136,7 @@ public class MainMenuBackgroundHandler : MonoBehaviour
             return;
         fadeElapsed += Time.deltaTime;
         fading = fadeElapsed < fadeDuration;
-        SetOverlayCanvasAlpha(Mathf.Lerp(fadeFrom, fadeTo, fadeElapsed / fadeDuration));
+        SetOverlayCanvasAlpha(overlayAlpha = Mathf.Lerp(fadeFrom, fadeTo, fadeElapsed / fadeDuration));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

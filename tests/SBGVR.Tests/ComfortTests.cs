@@ -182,23 +182,25 @@ namespace SBGVR.Tests
             var menu = new GameObject("Menu").AddComponent<MainMenuBackgroundHandler>();
             Host.StartVr();
             overlay.SetAlpha(0.5f);
-            menu.FadeOverlay(0.6f, 0f);
+            menu.FadeOverlay(1f, 0f);
+            menu.FadeOverlay(0.5f, 1f);
             Assert.Equal(0f, overlay.Overlay.color.a);
             Assert.Equal(0f, menu.OverlayCanvasGroup.alpha);
 
-            EngineLoop.RunFrame();
+            EngineLoop.RunFrames(2, 0.25f);
             var spheres = Resources.FindObjectsOfTypeAll<Renderer>().Where(r => r.name.StartsWith("SBGVR fade")).ToDictionary(r => r.name);
             Renderer over = spheres["SBGVR fade (over UI)"], behind = spheres["SBGVR fade (behind UI)"];
             Assert.True(over.gameObject.activeSelf);
             Assert.Equal(Host.Camera.transform.position, over.transform.position);
             Assert.Equal(new Color(1f, 0f, 0f, 0.5f), over.sharedMaterial.color);
             Assert.True(behind.gameObject.activeSelf);
-            Assert.Equal(new Color(0f, 0f, 0f, 0.6f), behind.sharedMaterial.color);
+            Assert.Equal(new Color(0f, 0f, 0f, 0.75f), behind.sharedMaterial.color);
+            EngineLoop.RunFrames(2, 0.25f);
 
             void Restored()
             {
                 Assert.Equal(0.5f, overlay.Overlay.color.a);
-                Assert.Equal(0.6f, menu.OverlayCanvasGroup.alpha);
+                Assert.Equal(0.5f, menu.OverlayCanvasGroup.alpha);
                 EngineLoop.RunFrame();
                 Assert.False(over.gameObject.activeSelf || behind.gameObject.activeSelf);
             }

@@ -59,7 +59,8 @@ namespace SBGVR.Tests
             try
             {
                 Host.StartVr();
-                var option = new GameObject("Settings").AddComponent<SettingsMenu>().fieldOfView;
+                var menu = new GameObject("Settings").AddComponent<SettingsMenu>();
+                var option = menu.fieldOfView;
                 var slider = option.Slider;
                 EngineLoop.RunFrame();
                 Assert.Equal(("Camera Distance", 10f, 35f, 20f, "100%"), (option.NameText, slider.minValue, slider.maxValue, slider.value, option.ValueText));
@@ -70,11 +71,16 @@ namespace SBGVR.Tests
                 Settings.CameraDistance.Value = 0.5f;
                 EngineLoop.RunFrame();
                 Assert.Equal((10f, "50%"), (slider.value, option.ValueText));
+                Settings.CameraDistance.Value = 1.75f;
+                menu.gameObject.SetActive(false);
+                menu.gameObject.SetActive(true);
+                EngineLoop.RunFrame();
+                Assert.Equal((35f, "175%"), (slider.value, option.ValueText));
 
                 Host.StopVr();
                 Assert.Equal(("Field of View", 45f, 90f, 75f, "75°"), (option.NameText, slider.minValue, slider.maxValue, slider.value, option.ValueText));
                 slider.value = 80;
-                Assert.Equal((80, 0.5f), (GameSettings.All.Graphics.FieldOfView, Settings.CameraDistance.Value));
+                Assert.Equal((80, 1.75f), (GameSettings.All.Graphics.FieldOfView, Settings.CameraDistance.Value));
             }
             finally
             {
