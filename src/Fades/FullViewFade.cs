@@ -49,6 +49,7 @@ internal sealed class FullViewFade : MonoBehaviour
         Application.onBeforeRender += OnBeforeRender;
         VrState.Changed += OnVrChanged;
         Settings.FullViewFades.SettingChanged += OnSettingChanged;
+        SetActive(VrState.IsRunning && Settings.FullViewFades.Value);
     }
 
     private void OnDisable()

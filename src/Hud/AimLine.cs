@@ -65,6 +65,7 @@ namespace SBGVR.Hud
 
             if (_line != null)
             {
+                Destroy(_line.sharedMaterial);
                 Destroy(_line.gameObject);
             }
         }

@@ -94,6 +94,7 @@ internal sealed class WorldMarker : MonoBehaviour
     private CanvasGroup _canvasGroup;
     private Transform _hudParent;
     private int _hudSiblingIndex;
+    private Vector3 _hudLocalPosition;
     private bool _hadHudParent;
     private bool _inWorld;
     private bool _materialsSwapped;
@@ -456,6 +457,7 @@ internal sealed class WorldMarker : MonoBehaviour
         {
             _hudParent = _rect.parent;
             _hudSiblingIndex = _rect.GetSiblingIndex();
+            _hudLocalPosition = _rect.localPosition;
             _hadHudParent = _hudParent != null;
             Canvas? hudCanvas = _hudParent != null ? _hudParent.GetComponentInParent<Canvas>(true) : null;
             _hudCanvas = hudCanvas != null ? hudCanvas.rootCanvas : null;
@@ -497,9 +499,8 @@ internal sealed class WorldMarker : MonoBehaviour
             return;
         }
 
-        Vector3 worldPosition = _rect.position;
         // Reparenting without keeping world values leaves the anchor's distance-based scale out of
-        // the marker's own scale. Only the world position is carried back.
+        // the marker's own scale. The marker goes back to the position it had on the HUD.
         _rect.SetParent(_hudParent, false);
         if (_hudParent != null)
         {
@@ -508,7 +509,7 @@ internal sealed class WorldMarker : MonoBehaviour
             _rect.SetSiblingIndex(Mathf.Min(_hudSiblingIndex, _hudParent.childCount - 1));
         }
 
-        _rect.position = worldPosition;
+        _rect.localPosition = _hudLocalPosition;
         _rect.localRotation = Quaternion.identity;
     }
 

@@ -144,6 +144,7 @@ namespace SBGVR.Tests
             Near(Ahead(Mathf.Exp(Mathf.Lerp(Mathf.Log(10f), Mathf.Log(40f), 1f - Mathf.Exp(-0.05f / 0.12f)))), reticle.position);
             Frame(false);
             Assert.Same(_manager.transform, reticle.parent);
+            Assert.Equal(Vector3.zero, reticle.localPosition);
         }
 
         [Fact]
