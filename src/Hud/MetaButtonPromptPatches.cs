@@ -2,7 +2,7 @@ using HarmonyLib;
 
 namespace SBGVR.Hud
 {
-    // ! Re-applies the button prompt set after the game refreshes its current device type.
+    // Re-applies the button prompt set after the game refreshes its current device type.
     [HarmonyPatch(typeof(InputManager), nameof(InputManager.RefreshCurrentDeviceType))]
     internal static class MetaButtonPromptPatches
     {

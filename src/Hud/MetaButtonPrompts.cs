@@ -10,15 +10,15 @@ using UnityEngine.TextCore;
 
 namespace SBGVR.Hud
 {
-    // ! VR: shows Meta Quest Touch pictures in place of the game's gamepad button prompts.
-    // ? While VR is running and the Touch controllers are in use, the game's current icon set
-    //   is swapped for a copy of its gamepad set. In that copy, every gamepad binding found in
-    //   <see cref="Layout"/> (or <see cref="MirroredLayout"/> with MirrorButtons on) points at
-    //   a sprite cut from this mod's own atlas (<c>meta-button-prompts.png</c>). The copy is
-    //   served under its own TMP sprite asset (<see cref="SpriteAssetName"/>), which falls back
-    //   to the game's asset for anything not in the atlas. Otherwise the game's own set for the
-    //   current device type is put back. Re-applied every LateUpdate, because the game
-    //   rebuilds its icon sets on its own. Any failure leaves the game's prompts as they are.
+    // VR: shows Meta Quest Touch pictures in place of the game's gamepad button prompts.
+    // While VR is running and the Touch controllers are in use, the game's current icon set
+    // is swapped for a copy of its gamepad set. In that copy, every gamepad binding found in
+    // <see cref="Layout"/> (or <see cref="MirroredLayout"/> with MirrorButtons on) points at
+    // a sprite cut from this mod's own atlas (<c>meta-button-prompts.png</c>). The copy is
+    // served under its own TMP sprite asset (<see cref="SpriteAssetName"/>), which falls back
+    // to the game's asset for anything not in the atlas. Otherwise the game's own set for the
+    // current device type is put back. Re-applied every LateUpdate, because the game
+    // rebuilds its icon sets on its own. Any failure leaves the game's prompts as they are.
     internal sealed class MetaButtonPrompts : MonoBehaviour
     {
         private const string ImageResource = "SBGVR.meta-button-prompts.png";
@@ -42,7 +42,7 @@ namespace SBGVR.Hud
         private void OnEnable()
         {
             _enabled = true;
-            // ? Sprite asset lookups by name go through here, so prompts naming our asset find it.
+            // Sprite asset lookups by name go through here, so prompts naming our asset find it.
             TMP_Text.OnSpriteAssetRequest += FindSpriteAsset;
         }
 
@@ -98,8 +98,8 @@ namespace SBGVR.Hud
             }
         }
 
-        // ? Sets 'currentDeviceIconSet', then raises 'SwitchedInputDeviceType' so the shown
-        //   prompts refresh.
+        // Sets 'currentDeviceIconSet', then raises 'SwitchedInputDeviceType' so the shown
+        // prompts refresh.
         private static void Switch(InputIconsSet set, string which)
         {
             if (set == null) return;
@@ -135,8 +135,8 @@ namespace SBGVR.Hud
             return set;
         }
 
-        // ? A copy of the game's gamepad icon set with every binding in the layout pointing at
-        //   its Quest sprite.
+        // A copy of the game's gamepad icon set with every binding in the layout pointing at
+        // its Quest sprite.
         private static InputIconsSet BuildSet(Dictionary<string, string> layout, bool mirrored)
         {
             InputIconsSets sets = Game.IconSetsField.GetValue(null) as InputIconsSets;
@@ -174,9 +174,9 @@ namespace SBGVR.Hud
             return result;
         }
 
-        // ? The sprite asset: the game's material on the atlas texture, one sprite per glyph
-        //   with the game's own glyph metrics and scale, and the game's asset as fallback.
-        //   Created once.
+        // The sprite asset: the game's material on the atlas texture, one sprite per glyph
+        // with the game's own glyph metrics and scale, and the game's asset as fallback.
+        // Created once.
         private static void LoadIcons(TMP_SpriteAsset gameAsset)
         {
             // Both sets share this asset, so the game asset passed on the first call decides the
@@ -203,7 +203,7 @@ namespace SBGVR.Hud
                 // Glyph i sits in column i % 8 and row i / 8 from the top. For i = 10
                 // (StickRight), x = 256, and with a 768-high atlas y = 768 - 256 = 512.
                 var x = i % Columns * Cell;
-                var y = _atlas.height - ((i / Columns) + 1) * Cell;   // ? sprite rects count from the bottom
+                var y = _atlas.height - ((i / Columns) + 1) * Cell;   // sprite rects count from the bottom
                 var sprite = Sprite.Create(_atlas, new Rect(x, y, Cell, Cell), new Vector2(0.5f, 0.5f), Cell, 0, SpriteMeshType.FullRect);
                 sprite.name = GlyphNames[i];
                 sprite.hideFlags = HideFlags.HideAndDontSave;
@@ -220,7 +220,7 @@ namespace SBGVR.Hud
             _spriteAsset = asset;
         }
 
-        // ? The embedded atlas: eight cells of 128 pixels across, glyphs in GlyphNames order.
+        // The embedded atlas: eight cells of 128 pixels across, glyphs in GlyphNames order.
         private static Texture2D LoadAtlas()
         {
             Texture2D texture = EmbeddedImage.Load(ImageResource, "SBGVR Meta Quest Touch icons");
@@ -231,8 +231,8 @@ namespace SBGVR.Hud
             return texture;
         }
 
-        // ? The layout with left and right swapped: sticks, grips and triggers change sides,
-        //   and A/B trade places with X/Y.
+        // The layout with left and right swapped: sticks, grips and triggers change sides,
+        // and A/B trade places with X/Y.
         private static Dictionary<string, string> Mirror(Dictionary<string, string> layout)
         {
             var swap = new Dictionary<string, string>
@@ -315,7 +315,7 @@ namespace SBGVR.Hud
         /// </summary>
         internal static readonly Dictionary<string, string> MirroredLayout = Mirror(Layout);
 
-        // ? The game's private fields this reads and writes, looked up once.
+        // The game's private fields this reads and writes, looked up once.
         private static class Game
         {
             /// <summary>

@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace SBGVR.Hud
 {
-    // ! World-space HUD markers placed through WorldMarker after the game positions them:
-    //   the lock-on marker, the air horn target indicator, the giant form timer and text popups.
+    // World-space HUD markers placed through WorldMarker after the game positions them:
+    // the lock-on marker, the air horn target indicator, the giant form timer and text popups.
     [HarmonyPatch]
     internal static class MoreMarkerPatches
     {

@@ -5,9 +5,9 @@ using UnityEngine.Rendering;
 
 namespace SBGVR.Hud
 {
-    // ! One player's body drawn into the stencil buffer only (no colour) with the given bit.
-    //   Skinned renderers get a twin renderer that shares the original's mesh and bones;
-    //   plain mesh renderers are drawn directly with Graphics.RenderMesh.
+    // One player's body drawn into the stencil buffer only (no colour) with the given bit.
+    // Skinned renderers get a twin renderer that shares the original's mesh and bones;
+    // plain mesh renderers are drawn directly with Graphics.RenderMesh.
     internal sealed class PlayerOccluder
     {
         /// <summary>
@@ -33,7 +33,7 @@ namespace SBGVR.Hud
                     DrawMesh(still, material);
                 }
             }
-            // ? Twins whose original is gone or no longer in the view are destroyed.
+            // Twins whose original is gone or no longer in the view are destroyed.
             foreach (KeyValuePair<Renderer, SkinnedMeshRenderer> entry in _twins)
                 if (entry.Key == null || !view.Renderers.Contains(entry.Key)) _gone.Add(entry.Key);
             foreach (Renderer original in _gone)
@@ -58,7 +58,7 @@ namespace SBGVR.Hud
             _twins.Clear();
         }
 
-        // ? One material per stencil bit: no colour, depth-tested, always replaces the bit.
+        // One material per stencil bit: no colour, depth-tested, always replaces the bit.
         private static Material MarkingMaterial(int stencilBit)
         {
             // Keyed by the bit's value. A destroyed material is built again.
@@ -89,15 +89,15 @@ namespace SBGVR.Hud
         /// This queue comes after opaque and alpha-tested geometry, so their depth is already there
         /// for the depth test.
         /// </summary>
-        private const int MarkingRenderQueue = 2999;   // ? 'RenderQueue.GeometryLast', before 3000.
+        private const int MarkingRenderQueue = 2999;   // just before RenderQueue.Transparent (3000)
 
         private readonly Dictionary<Renderer, SkinnedMeshRenderer> _twins = new Dictionary<Renderer, SkinnedMeshRenderer>();
         private readonly List<Renderer> _gone = new List<Renderer>();
         private static Transform _root;
         private static readonly List<Material> Materials = new List<Material>();
 
-        // ? The twin shares the original's mesh, bones and bounds, so it is skinned to the
-        //   same pose. All twins live under one root kept across scene loads.
+        // The twin shares the original's mesh, bones and bounds, so it is skinned to the
+        // same pose. All twins live under one root kept across scene loads.
         private SkinnedMeshRenderer Twin(SkinnedMeshRenderer original)
         {
             if (_twins.TryGetValue(original, out SkinnedMeshRenderer twin) && twin != null) return twin;
