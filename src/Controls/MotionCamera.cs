@@ -91,8 +91,8 @@ namespace SBGVR.Controls
             // A horizontal direction at right angles to the first aim, pointing to its right. For
             // an aim along +z it is +x, so moving the controller right gives a positive value
             // across it.
-            var throwVector = Vector3.Cross(Vector3.up, _referenceForward);
-            float across = Vector3.Dot(controllerPosition - _referencePosition, throwVector);
+            var right = Vector3.Cross(Vector3.up, _referenceForward);
+            float across = Vector3.Dot(controllerPosition - _referencePosition, right);
 
             float maxYaw = Settings.MotionCameraMaxYaw.Value;
             // With strength 1 and movement 1, turning 5° and moving 0.05 m right gives (5 - 1) * 1

@@ -207,7 +207,7 @@ namespace SBGVR.Controls
                 }
             }
             // The primary pad press only becomes a d-pad press outside the grip layer.
-            if (!primary.HasFaceButtons && primary.PadClick(out var clicked2)) padPress = clicked2;
+            if (!primary.HasFaceButtons && primary.PadClick(out var primaryClicked)) padPress = primaryClicked;
 
             // Holding the primary grip switches the right stick and face buttons to a second layer;
             // a quick tap of it that used nothing in that layer pulses the left shoulder instead.

@@ -384,22 +384,22 @@ namespace SBGVR.Controls
             _acquirePitch = 0f;
             _acquireTime = 0f;
             _acquireApplied = 0f;
-            if (!ControllerAim.TryGetPointingDirection(out Vector3 d))
+            if (!ControllerAim.TryGetPointingDirection(out Vector3 pointing))
             {
                 return false;
             }
             float yaw = view == CameraView.ThirdPerson ? orbit.Yaw : firstPerson.Yaw;
             float pitch = GetPitch(view);
-            Vector3 a = Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward;
+            Vector3 aim = Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward;
             // HeadingOf is meaningless for a vertical vector. 0.0001 is a horizontal length of
             // 0.01 on the camera's forward.
-            if (new Vector2(d.x, d.z).sqrMagnitude >= ControllerAim.HorizontalEpsilonSquared && new Vector2(a.x, a.z).sqrMagnitude >= 0.0001f)
+            if (new Vector2(pointing.x, pointing.z).sqrMagnitude >= ControllerAim.HorizontalEpsilonSquared && new Vector2(aim.x, aim.z).sqrMagnitude >= 0.0001f)
             {
                 // the heading is only compared when both point somewhere level
-                _acquireYaw = Mathf.DeltaAngle(AimAngles.HeadingOf(a), AimAngles.HeadingOf(d));
+                _acquireYaw = Mathf.DeltaAngle(AimAngles.HeadingOf(aim), AimAngles.HeadingOf(pointing));
             }
             // The target pitch is the negated tilt, so this is the pitch still to be covered.
-            _acquirePitch = -AimAngles.TiltOf(d) - pitch;
+            _acquirePitch = -AimAngles.TiltOf(pointing) - pitch;
             return true;
         }
 

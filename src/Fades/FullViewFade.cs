@@ -245,9 +245,9 @@ internal sealed class FullViewFade : MonoBehaviour
             // The radius is at least 0.35 m and twice the near plane, so the near plane does not
             // clip the sphere. The primitive has a diameter of 1, so the scale is twice the
             // radius. For example, a 0.3 near plane gives a radius of 0.6 and a scale of 1.2.
-            var distance = Mathf.Max(0.35f, camera.nearClipPlane * 2f);
+            var radius = Mathf.Max(0.35f, camera.nearClipPlane * 2f);
             _object.transform.position = camera.transform.position;
-            _object.transform.localScale = Vector3.one * (distance * 2f);
+            _object.transform.localScale = Vector3.one * (radius * 2f);
 
             // Kept active only while a fade is showing.
             if (!_object.activeSelf)

@@ -176,12 +176,12 @@ namespace SBGVR.Hud
         /// A ray from the game camera along its forward: the nearest hit in front of the muzzle that isn't on the
         /// player's own body, or the full range where nothing is hit.
         /// </summary>
-        private static Vector3 AimWithoutTurnLimit(PlayerInventory inventory, Vector3 backmost,
+        private static Vector3 AimWithoutTurnLimit(PlayerInventory inventory, Vector3 muzzle,
             Vector3 forward, float range, int layerMask)
         {
-            Transform head = ControllerAim.TransformOf(GameManager.Camera);
-            Vector3 origin = head.position;
-            Vector3 ahead = head.forward;
+            Transform camera = ControllerAim.TransformOf(GameManager.Camera);
+            Vector3 origin = camera.position;
+            Vector3 ahead = camera.forward;
             // RaycastNonAlloc gives hits in no set order, so the loop keeps the nearest itself.
             // Hits beyond the buffer's 100 are never seen.
             int hitCount = Physics.RaycastNonAlloc(new Ray(origin, ahead), Hits, range, layerMask,
@@ -195,7 +195,7 @@ namespace SBGVR.Hud
                 // A dot product of zero or less means the hit lies on or behind the plane through
                 // the muzzle facing along the barrel.
                 if (hit.distance >= distance || hit.collider == null
-                    || Vector3.Dot(hit.point - backmost, forward) <= 0f
+                    || Vector3.Dot(hit.point - muzzle, forward) <= 0f
                     || hit.collider.GetComponentInParent<PlayerInventory>(true) == inventory)
                 {
                     // Further than the nearest so far, behind the muzzle, or the player's own.
@@ -214,7 +214,7 @@ namespace SBGVR.Hud
         /// first mismatch per weapon.
         /// </summary>
         private static void CrossCheck(ItemType weapon, PlayerInventory inventory, Vector3 gamePoint,
-            Vector3 backmost, Vector3 forward, float range, int layerMask)
+            Vector3 muzzle, Vector3 forward, float range, int layerMask)
         {
             // This is throttled by time, and a weapon stops being checked after its first
             // mismatch.
@@ -227,7 +227,7 @@ namespace SBGVR.Hud
             // The next check time moves on even when the answers agree, so checks run at most once
             // per interval.
             _nextCrossCheck = Time.unscaledTime + CrossCheckInterval;
-            Vector3 withoutLimit = AimWithoutTurnLimit(inventory, backmost, forward, range, layerMask);
+            Vector3 withoutLimit = AimWithoutTurnLimit(inventory, muzzle, forward, range, layerMask);
             float apart = Vector3.Distance(withoutLimit, gamePoint);
             if (apart <= CrossCheckTolerance)
             {

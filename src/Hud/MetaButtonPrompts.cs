@@ -246,9 +246,9 @@ namespace SBGVR.Hud
             // Only the glyph names change; the binding keys stay. Each side word is swapped inside
             // longer names, so "GripLeft+StickRight_Up" becomes "GripRight+StickLeft_Up". The \b
             // keeps "ButtonMenu" unchanged, and every result must be in GlyphNames.
-            foreach (var shape in layout)
-                mirrored[shape.Key] = System.Text.RegularExpressions.Regex.Replace(
-                    shape.Value, "(Stick|Grip|Trigger)(Left|Right)|Button[ABXY]\\b", m => swap[m.Value]);
+            foreach (var entry in layout)
+                mirrored[entry.Key] = System.Text.RegularExpressions.Regex.Replace(
+                    entry.Value, "(Stick|Grip|Trigger)(Left|Right)|Button[ABXY]\\b", m => swap[m.Value]);
             return mirrored;
         }
 

@@ -293,7 +293,7 @@ internal sealed class WorldReticles : MonoBehaviour
     }
 
     /// <summary>Logs, once per reticle, how far its drawn centre sits from the placed point.</summary>
-    private void LogCentreOffset(Component reticle, Vector3 origin)
+    private void LogCentreOffset(Component reticle, Vector3 target)
     {
         if (!Settings.DiagnosticsEnabled.Value || !_loggedCentres.Add(reticle.name))
         {
@@ -303,7 +303,7 @@ internal sealed class WorldReticles : MonoBehaviour
         var scale = reticle.transform.lossyScale.y;
         // The offset is in the reticle's local units. A zero scale is guarded so the inverse
         // transform is never taken through it.
-        var offset = scale > 0f ? reticle.transform.InverseTransformVector(AimPoint - origin) : Vector3.zero;
+        var offset = scale > 0f ? reticle.transform.InverseTransformVector(AimPoint - target) : Vector3.zero;
         Plugin.Log.LogInfo($"[diag] Aim line: '{reticle.name}' is drawn centred {offset.x:0.#}, {offset.y:0.#} " +
                            "HUD units from its origin; the line ends at the drawn centre.");
     }

@@ -101,14 +101,14 @@ internal sealed class RailgunScopeZoom : MonoBehaviour
         var inventory = GameManager.LocalPlayerInventory;
         if (inventory == null || !inventory.IsInFirstPersonAim)
             return false;
-        if (!CameraModuleController.TryGetFirstPersonModule(out var fps) || fps == null)
+        if (!CameraModuleController.TryGetFirstPersonModule(out var firstPerson) || firstPerson == null)
             return false;
         var all = GameSettings.All;
         if (all?.Graphics is null)
             return false;
 
         setting = all.Graphics.FieldOfView;
-        scope = fps.FieldOfView;
+        scope = firstPerson.FieldOfView;
 
         // Rejects zero and near-180° angles, where the tangent is zero or blows up and the ratio
         // is meaningless.
