@@ -393,7 +393,7 @@ namespace SBGVR.Controls
             Vector3 aim = Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward;
             // HeadingOf is meaningless for a vertical vector. 0.0001 is a horizontal length of
             // 0.01 on the camera's forward.
-            if (new Vector2(pointing.x, pointing.z).sqrMagnitude >= ControllerAim.HorizontalEpsilonSquared && new Vector2(aim.x, aim.z).sqrMagnitude >= 0.0001f)
+            if (new Vector2(pointing.x, pointing.z).sqrMagnitude >= ControllerAim.HorizontalEpsilonSquared && new Vector2(aim.x, aim.z).sqrMagnitude >= ControllerAim.HorizontalEpsilonSquared)
             {
                 // the heading is only compared when both point somewhere level
                 _acquireYaw = Mathf.DeltaAngle(AimAngles.HeadingOf(aim), AimAngles.HeadingOf(pointing));

@@ -156,7 +156,7 @@ namespace SBGVR.Hud
             {
                 Material material = renderer.sharedMaterial;
                 // A renderer without a shared material is kept.
-                if (material != null && material.renderQueue > 2500)
+                if (material != null && material.renderQueue > (int)RenderQueue.GeometryLast)
                     continue;
                 if (renderer is SkinnedMeshRenderer || renderer is MeshRenderer)
                     view.Renderers.Add(renderer);

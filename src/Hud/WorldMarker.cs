@@ -318,7 +318,7 @@ internal sealed class WorldMarker : MonoBehaviour
 
         Plugin.Log.LogInfo("[diag] Markers on top: '" + source.shader.name + "' (" +
                            (copy.HasProperty(GuiZTest.Id) ? "declares" : "doesn't declare") + " " +
-                           string.Format("{0}; depth test {1} on '{2}', ", "unity_GUIZTestMode",
+                           string.Format("{0}; depth test {1} on '{2}', ", GuiZTest.Name,
                                (CompareFunction)source.GetInt(GuiZTest.Id), source.name) +
                            string.Format("{0} on its copy before SBGVR sets it to Always).",
                                (CompareFunction)copy.GetInt(GuiZTest.Id)));

@@ -312,7 +312,7 @@ internal sealed class WorldReticles : MonoBehaviour
     {
         // All layers except Ignore Raycast.
         var count = Physics.RaycastNonAlloc(origin, direction, _hits, MaximumRayDistance,
-            ~(1 << 2), QueryTriggerInteraction.Ignore);
+            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         var player = GameManager.LocalPlayerInfo;
         var distance = float.MaxValue;
         for (var i = 0; i < count; i++)

@@ -3,6 +3,7 @@ using Mirror;
 using SBGVR.Controls;
 using SBGVR.Rendering;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Events;
 
 namespace SBGVR.View;
@@ -243,7 +244,7 @@ internal sealed class RailgunScopeZoom : MonoBehaviour
     }
 
     /// <remarks>
-    /// Swaps in a copy of the material with <see cref="GuiZTest.Id"/> set to 8, not the shared asset.
+    /// Swaps in a copy of the material with <see cref="GuiZTest.Id"/> set to Always, not the shared asset.
     /// </remarks>
     private void DrawScreenOnTop(bool onTop)
     {
@@ -261,8 +262,8 @@ internal sealed class RailgunScopeZoom : MonoBehaviour
                 Destroy(_onTopMaterial);
             _screenMaterial = material;
             _onTopMaterial = new(material) { name = material.name + " (SBGVR scope zoom)" };
-            // 8 is CompareFunction.Always, so the screen passes the depth test everywhere.
-            _onTopMaterial.SetInt(GuiZTest.Id, 8);
+            // The screen passes the depth test everywhere.
+            _onTopMaterial.SetInt(GuiZTest.Id, (int)CompareFunction.Always);
             _screenRenderer.sharedMaterial = _onTopMaterial;
         }
         else if (_screenMaterial != null && _screenRenderer.sharedMaterial == _onTopMaterial)
