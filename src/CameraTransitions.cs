@@ -1,8 +1,5 @@
 using HarmonyLib;
-using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 
 namespace SBGVR
 {

@@ -2,7 +2,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using System.Collections.Generic;
-using SBGVR.View;
 
 namespace SBGVR
 {

@@ -1,10 +1,6 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.XR;
-using UnityEngine.InputSystem;
-using Uuvr.VrCamera;
 using SBGVR.View;
 
 namespace SBGVR.Controls

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using HarmonyLib;
 using SBGVR.Controls;
 using UnityEngine;
-using UnityEngine.XR;
 
 namespace SBGVR.Hud
 {

@@ -23,7 +23,7 @@ namespace SBGVR.Hud
         internal static void Initialize()
         {
             // Touching the registry first makes its own canvas update run before this handler.
-            var registry = CanvasUpdateRegistry.instance;
+            _ = CanvasUpdateRegistry.instance;
             Canvas.willRenderCanvases += OnWillRenderCanvases;
         }
 

@@ -1,7 +1,5 @@
 using System;
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Rendering;
 using Uuvr;
 using Uuvr.VrUi;

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using SBGVR.Rendering;
 using UnityEngine;
 
 namespace SBGVR.Hud

@@ -87,8 +87,7 @@ namespace SBGVR.Hud
             if (!player)
                 return;
 
-            PlayerView view;
-            if (!Views.TryGetValue(player, out view))
+            if (!Views.TryGetValue(player, out PlayerView view))
             {
                 view = new PlayerView { Player = player };
                 Views[player] = view;
@@ -109,9 +108,8 @@ namespace SBGVR.Hud
                 if (!IsDrawn(renderer))
                     continue;
                 Bounds b = renderer.bounds;
-                Rect area;
                 // A renderer with any bounds corner at or behind MinimumDepth adds no area at all.
-                if (TryProject(eye, b, out area))
+                if (TryProject(eye, b, out Rect area))
                 {
                     view.Areas.Add(area);
                     // The first accepted bounds replaces the zero-size start so that the world

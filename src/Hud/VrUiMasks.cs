@@ -79,8 +79,7 @@ namespace SBGVR.Hud
         {
             if (_changing || mask == null)
                 return;
-            RectMask2D added;
-            if (!Swapped.TryGetValue(mask, out added))
+            if (!Swapped.TryGetValue(mask, out RectMask2D added))
                 return;
 
             Swapped.Remove(mask);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TMPro;
 using Uuvr;
 using Uuvr.VrUi;
-using Object = UnityEngine.Object;
 using SBGVR.Rendering;
 using SBGVR.View;
 using UnityEngine;

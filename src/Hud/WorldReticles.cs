@@ -193,11 +193,10 @@ internal sealed class WorldReticles : MonoBehaviour
 
             // Gun reticles use the game's own aim point, clamped between the minimum distance and
             // the game's hit distance; everything else uses the aim ray's hit distance.
-            float hit;
             // Both branches give at least MinimumDistance, so the log is always finite. Max keeps
             // the clamp's upper bound from falling below its lower bound when the game's hit
             // distance is under 2 m.
-            var depth = Mathf.Log(gunShown && GameAimPoint.TryGet(out var game, out hit)
+            var depth = Mathf.Log(gunShown && GameAimPoint.TryGet(out var game, out var hit)
                 ? Mathf.Clamp(Vector3.Distance(origin, game), MinimumDistance, Mathf.Max(MinimumDistance, hit))
                 : AimDistance(origin, direction));
 

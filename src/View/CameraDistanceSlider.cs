@@ -4,7 +4,6 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization.Components;
-using UnityEngine.UI;
 
 namespace SBGVR.View;
 
@@ -156,10 +155,8 @@ internal sealed class CameraDistanceSlider : MonoBehaviour
 	{
 		// The entry is removed first so that the next LateUpdate cannot Keep this option again.
 		InDistanceMode.Remove(option);
-		int fieldOfView;
-		var graphics = GameSettings.All?.Graphics;
 		// The field of view falls back to 60 while the game's graphics settings are unavailable.
-		fieldOfView = graphics?.FieldOfView ?? 60;
+		var fieldOfView = GameSettings.All?.Graphics?.FieldOfView ?? 60;
 		distance.Applying = true;
 		try
 		{
@@ -197,7 +194,7 @@ internal sealed class CameraDistanceSlider : MonoBehaviour
 		if (distance.Applying) return;
 		// Slider units are rounded and clamped, for example 23 units becomes 23 × 5 / 100 = 1.15.
 		var units = Mathf.Clamp(Mathf.Round(option.Slider.value), MinUnits, MaxUnits);
-		Settings.CameraDistance.Value = units * (float)PercentPerUnit / 100f;
+		Settings.CameraDistance.Value = units * PercentPerUnit / 100f;
 		option.SetValueText(PercentText(units));
 	}
 

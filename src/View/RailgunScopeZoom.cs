@@ -1,10 +1,8 @@
 using HarmonyLib;
-using Mirror;
 using SBGVR.Controls;
 using SBGVR.Rendering;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.Events;
 
 namespace SBGVR.View;
 
@@ -31,7 +29,7 @@ internal sealed class RailgunScopeZoom : MonoBehaviour
 
     internal static bool ZoomAvailable;
 
-    private UnityEngine.Transform _screen;
+    private Transform _screen;
     private Renderer _screenRenderer;
     private Material _screenMaterial;
     private Material _onTopMaterial;
