@@ -184,7 +184,7 @@ namespace SBGVR.Hud
                 worldBounds = original.bounds,
             };
             Matrix4x4 matrix = original.localToWorldMatrix;
-            for (var m = 0; m < subMeshes; m++) Graphics.RenderMesh(ref parameters, mesh, m, matrix);
+            for (var m = 0; m < subMeshes; m++) Graphics.RenderMesh(in parameters, mesh, m, matrix);
         }
     }
 }
